@@ -1,0 +1,180 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.OleDb;
+using System.Linq;
+using System.Web;
+
+namespace FastPACSAdmin.Helpers
+{
+    public static class DBAccessHelper
+    {
+        public static DataTable GetDataQueryDBase(string sql)
+        {
+			DataTable resTbl = new DataTable();
+
+			OleDbConnection conn = new OleDbConnection(ConnectionStringHelper.GetDICOMdBaseConnectionString());
+			conn.Open();
+			if (conn.State == ConnectionState.Open)
+			{
+				OleDbCommand cmd = new OleDbCommand(sql, conn);
+
+				OleDbDataAdapter da = new OleDbDataAdapter(cmd);
+				da.Fill(resTbl);
+				conn.Close();
+			}
+			return resTbl;
+        }
+
+		public static List<string> GenerateRollbackDeleteQueryDBase(string tableName, string whereClause)
+		{
+			List<string> sqlToRollback = new List<string>();
+
+			string sql = string.Format("SELECT * FROM {0} {1}", tableName, whereClause);
+
+			List<string> columnNames = new List<string>();
+			List<string> columnValues = new List<string>();
+
+			DataTable resTbl = GetDataQueryDBase(sql);
+
+			foreach(DataColumn tblCol in resTbl.Columns)
+			{
+				columnNames.Add(tblCol.ColumnName);
+			}
+
+			foreach(DataRow drw in resTbl.Rows)
+			{
+				columnValues.Clear();
+				foreach(string colName in columnNames)
+				{
+					columnValues.Add(string.Format("'{0}'", drw[colName].ToString().Trim().Replace("'", "''")));
+				}
+
+				string rollbackQuery = string.Format("INSERT INTO {0} ({1}) VALUES({2})",
+					tableName, string.Join(",",columnNames), string.Join(",", columnValues));
+
+				sqlToRollback.Add(rollbackQuery);
+			}
+
+			return sqlToRollback;
+		}
+
+
+		public static DataTable GetDataQueryAccessDB(string sql)
+		{
+			DataTable resTbl = new DataTable();
+
+			OleDbConnection conn = new OleDbConnection(ConnectionStringHelper.GetDICOMAccessDBCoonectionString());
+			conn.Open();
+			if (conn.State == ConnectionState.Open)
+			{
+				OleDbCommand cmd = new OleDbCommand(sql, conn);
+
+				OleDbDataAdapter da = new OleDbDataAdapter(cmd);
+				da.Fill(resTbl);
+				conn.Close();
+			}
+			return resTbl;
+		}
+
+		public static List<string> GenerateRollbackDeleteQueryAccess(string tableName, string whereClause)
+		{
+			List<string> sqlToRollback = new List<string>();
+
+			string sql = string.Format("SELECT * FROM {0} {1}", tableName, whereClause);
+
+			List<string> columnNames = new List<string>();
+			List<string> columnValues = new List<string>();
+
+			DataTable resTbl = GetDataQueryAccessDB(sql);
+
+			foreach (DataColumn tblCol in resTbl.Columns)
+			{
+				columnNames.Add(tblCol.ColumnName);
+			}
+
+			foreach (DataRow drw in resTbl.Rows)
+			{
+				columnValues.Clear();
+				foreach (string colName in columnNames)
+				{
+					columnValues.Add(string.Format("'{0}'", drw[colName].ToString().Trim().Replace("'", "''")));
+				}
+
+				string rollbackQuery = string.Format("INSERT INTO {0} ({1}) VALUES({2})",
+					tableName, string.Join(",", columnNames), string.Join(",", columnValues));
+
+				sqlToRollback.Add(rollbackQuery);
+			}
+
+			return sqlToRollback;
+		}
+
+		public static string ExecuteQueryWithParametersDBase(string sql, List<OleDbParameter> parameters)
+		{
+			OleDbConnection conn = new OleDbConnection(ConnectionStringHelper.GetDICOMdBaseConnectionString());
+			conn.Open();
+			if (conn.State == ConnectionState.Open)
+			{
+				OleDbCommand cmd = new OleDbCommand(sql, conn);
+
+				cmd.Parameters.Clear();
+
+				cmd.Parameters.AddRange(parameters.ToArray());
+
+				cmd.ExecuteNonQuery();
+				conn.Close();
+			}
+			return "success";
+		}
+
+		public static string ExecuteQueryDBase(string sql)
+		{
+			OleDbConnection conn = new OleDbConnection(ConnectionStringHelper.GetDICOMdBaseConnectionString());
+			conn.Open();
+			if (conn.State == ConnectionState.Open)
+			{
+				OleDbCommand cmd = new OleDbCommand(sql, conn);
+
+				cmd.ExecuteNonQuery();
+				conn.Close();
+			}
+			return "success";
+		}
+
+		public static string ExecuteQueryWithParametersAccessDB(string sql, List<OleDbParameter> parameters)
+		{
+			OleDbConnection conn = new OleDbConnection(ConnectionStringHelper.GetDICOMAccessDBCoonectionString());
+			conn.Open();
+			if (conn.State == ConnectionState.Open)
+			{
+				OleDbCommand cmd = new OleDbCommand(sql, conn);
+
+				cmd.Parameters.Clear();
+
+				foreach (var par in parameters)
+				{
+					cmd.Parameters.AddWithValue(par.ParameterName, par.Value);
+				}
+
+				cmd.ExecuteNonQuery();
+				conn.Close();
+			}
+			return "success";
+		}
+
+		public static string ExecuteQueryAccessDB(string sql)
+		{
+			OleDbConnection conn = new OleDbConnection(ConnectionStringHelper.GetDICOMAccessDBCoonectionString());
+			conn.Open();
+			if (conn.State == ConnectionState.Open)
+			{
+				OleDbCommand cmd = new OleDbCommand(sql, conn);
+
+				cmd.ExecuteNonQuery();
+				conn.Close();
+			}
+			return "success";
+		}
+	}
+}

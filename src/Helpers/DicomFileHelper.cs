@@ -1,0 +1,454 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Dicom;
+using Dicom.Imaging;
+using Dicom.Log;
+using System.IO;
+using System.Security.AccessControl;
+using System.Security.Principal;
+using System.Web;
+using FastPACSAdmin.Models;
+using FastPACSAdmin.DAL;
+
+namespace FastPACSAdmin.Helpers
+{
+    /// <summary>
+    /// Static helpers for two storage layouts: one keeps files in a folder per patient ID named by
+    /// series UID, the other keeps a folder per study UID with a subfolder per series.
+    /// </summary>
+    public static class DicomFileHelper
+    {
+        public static bool ModifyConquestDicomFile(string oldPatientId, string seriesInstaceUID, string newPatientId, string newPatientName, string newReferringPhysician, string newStudyDescription, string newDoB)
+        {
+            var token = new[] { seriesInstaceUID };
+            return ModifyConquestDicomFile(oldPatientId, token, newPatientId, newPatientName, newReferringPhysician, newStudyDescription, newDoB);
+        }
+
+        public static bool ModifyConquestDicomFile(string oldPatientId, IEnumerable<string> listSeriesInstaceUID, string newPatientId, string newPatientName, string newReferringPhysician, string newStudyDescription, string newDoB)
+        {
+            return ModifyConquestDicomFile(oldPatientId, listSeriesInstaceUID.ToArray(), newPatientId, newPatientName, newReferringPhysician, newStudyDescription, newDoB);
+        }
+
+        public static bool ModifyConquestDicomFile(string oldPatientId, string[] listSeriesInstaceUID, string newPatientId, string newPatientName, string newReferringPhysician, string newStudyDescription, string newDoB)
+        {
+            IDictionary<DicomTag, string> dict = new Dictionary<DicomTag, string>();
+            dict.Add(DicomTag.PatientID, newPatientId);
+            dict.Add(DicomTag.PatientName, newPatientName);
+            dict.Add(DicomTag.ReferringPhysicianName, newReferringPhysician);
+            dict.Add(DicomTag.StudyDescription, newStudyDescription);
+            if (newDoB != null)
+                dict.Add(DicomTag.PatientBirthDate, newDoB);
+
+            return ModifyConquestDicomFile(oldPatientId, listSeriesInstaceUID.ToArray(), dict);
+        }
+
+        public static bool ModifyConquestDicomFile(string oldPatientId, IEnumerable<string> listSeriesInstaceUID, IDictionary<DicomTag, string> newValues)
+        {
+            return ModifyConquestDicomFile(oldPatientId, listSeriesInstaceUID.ToArray(), newValues);
+        }
+
+        public static bool ModifyConquestDicomFile(string oldPatientId, string seriesInstaceUID, IDictionary<DicomTag, string> newValues)
+        {
+            var token = new[] { seriesInstaceUID };
+            return ModifyConquestDicomFile(oldPatientId, token, newValues);
+        }
+        
+        /// <summary>
+        /// Rewrites every file of the listed series in the patient's folder, setting each tag in
+        /// newValues. An empty series list finds no files and returns true.
+        /// </summary>
+        public static bool ModifyConquestDicomFile(string oldPatientId, string[] listSeriesInstaceUID, IDictionary<DicomTag, string> newValues)
+        {
+            var folderPath = CombineWithinRoot(ConnectionStringHelper.GetConquestDicomRootFolder(), oldPatientId);
+           
+            string[] serieInstanceUIDFiles = new string[listSeriesInstaceUID.Length];
+            int i = 0;
+            foreach (var seriesInstanceUID in listSeriesInstaceUID)
+            {
+                // Matches every instance of the series, for example "1.2.3_0001_000005.dcm" for
+                // series UID "1.2.3". The underscore keeps one UID from matching another that only
+                // starts with it.
+                serieInstanceUIDFiles[i++] = string.Format("{0}_*.dcm", seriesInstanceUID);
+            }
+            // A series with no matching file adds nothing, and a missing patient folder throws
+            // DirectoryNotFoundException.
+            var filePath = serieInstanceUIDFiles.SelectMany(f => Directory.GetFiles(folderPath, f)).ToArray();
+
+            var dicomFileModels = new DicomFileModel[filePath.Length];
+            i = 0;
+            foreach (var path in filePath)
+            {
+                var dicomFileModel = DicomRepository.GetDicomFile(path);
+
+                foreach (var token in newValues.Keys)
+                {
+                    dicomFileModel.SetValue(token, newValues[token]);
+                }
+
+                dicomFileModels[i++] = dicomFileModel;
+            }
+
+            // All models go to the folder of the first model's patient ID, so a changed PatientID
+            // moves the files to the new patient's folder.
+            return SaveConquestDicomFiles(dicomFileModels);
+        }
+
+        public static bool DeleteConquestDicomFile(string patientId, string seriesInstaceUID)
+        {
+            var token = new[] { seriesInstaceUID };
+            return DeleteConquestDicomFile(patientId, token);
+        }
+
+        public static bool DeleteConquestDicomFile(string patientId, IEnumerable<string> listSeriesInstaceUID)
+        {
+            return DeleteConquestDicomFile(patientId, listSeriesInstaceUID.ToArray());
+        }
+
+        /// <summary>
+        /// Deletes the matched files only. The patient folder is left in place even when it ends up
+        /// empty.
+        /// </summary>
+        public static bool DeleteConquestDicomFile(string patientId, string[] listSeriesInstaceUID)
+        {
+            var folderPath = CombineWithinRoot(ConnectionStringHelper.GetConquestDicomRootFolder(), patientId);
+
+            string[] serieInstanceUIDFiles = new string[listSeriesInstaceUID.Length];
+            int i = 0;
+            foreach (var seriesInstanceUID in listSeriesInstaceUID)
+            {
+                serieInstanceUIDFiles[i++] = string.Format("{0}_*.dcm", seriesInstanceUID);
+            }
+            return DicomRepository.DeleteDicomFiles(serieInstanceUIDFiles.SelectMany(f => Directory.GetFiles(folderPath, f)).ToArray(), true);
+        }
+
+        public static DicomFileModel ReadConquestDicomFile(string patientId, string seriesInstanceId, string seriesNumber, string instanceNumber)
+        {
+            var folderPath = CombineWithinRoot(ConnectionStringHelper.GetConquestDicomRootFolder(), patientId);
+
+            // The trailing wildcard also matches longer instance numbers that start with the given
+            // one, so only the first match is read.
+            var fileName = string.Format("{0}_{1}_{2}*.dcm", seriesInstanceId, seriesNumber, instanceNumber);
+            var files = Directory.GetFiles(folderPath, fileName);
+            // Returns null when no file matches, so callers must check before using the model.
+            if (files == null || files.Length == 0)
+                return null;
+
+            return DicomRepository.GetDicomFile(files[0]);
+        }
+
+        /// <summary>
+        /// The folder is taken from the model's PatientID, not from where the file was read.
+        /// </summary>
+        public static bool SaveConquestDicomFile(DicomFileModel dicomFileModel, string outputFileName = null)
+        {
+            var patientId = dicomFileModel.GetValue(DicomTag.PatientID);
+
+            var folderPath = CombineWithinRoot(ConnectionStringHelper.GetConquestDicomRootFolder(), patientId);
+
+            if (outputFileName == null)
+                outputFileName = dicomFileModel.OriginalFileName;
+
+            // Builds the layout name with zero padding, for example series 3 and instance 12 give
+            // "UID_0003_000012.dcm".
+            if (outputFileName == null)
+            {
+                var seriesInstanceUID = dicomFileModel.GetValue(DicomTag.SeriesInstanceUID);
+                var seriesNumberString = dicomFileModel.GetValue<int>(DicomTag.SeriesNumber).ToString("D4");
+                var instanceNumberString = dicomFileModel.GetValue<int>(DicomTag.InstanceNumber).ToString("D6");
+                outputFileName = string.Format("{0}_{1}_{2}.dcm", seriesInstanceUID, seriesNumberString, instanceNumberString);
+            }
+
+            return DicomRepository.SaveDicomFile(dicomFileModel, folderPath, outputFileName, true);
+        }
+
+        public static bool SaveConquestDicomFiles(DicomFileModel[] dicomFileModels)
+        {
+            // Nothing to save counts as success.
+            if (dicomFileModels == null || dicomFileModels.Length == 0)
+                return true;
+
+            // Assumes every model has the same PatientID as the first one.
+            var patientId = dicomFileModels[0].GetValue(DicomTag.PatientID);
+
+            var folderPath = CombineWithinRoot(ConnectionStringHelper.GetConquestDicomRootFolder(), patientId);
+            return DicomRepository.SaveDicomFiles(dicomFileModels, folderPath, true, true);
+        }
+
+        public static bool DeleteConquestDicomFile(DicomFileModel dicomFileModel)
+        {
+            // Deletes the file where it was read, then also clears any copy in the patient folder
+            // that the tags point to. Both deletes must succeed for true.
+            bool ret1 = DicomRepository.DeleteDicomFile(dicomFileModel.OriginalDirectoryName, dicomFileModel.OriginalFileName);
+
+            var patientId = dicomFileModel.GetValue(DicomTag.PatientID);
+            var seriesInstanceUID = dicomFileModel.GetValue(DicomTag.SeriesInstanceUID);
+            var seriesNumberString = dicomFileModel.GetValue<int>(DicomTag.SeriesNumber).ToString("D4");
+            var instanceNumberString = dicomFileModel.GetValue<int>(DicomTag.InstanceNumber).ToString("D6");
+            bool ret2 = DeleteConquestDicomFile(patientId, seriesInstanceUID, seriesNumberString, instanceNumberString);
+
+            return ret1 && ret2;
+        }
+
+        public static bool DeleteConquestDicomFile(string patientId, string seriesInstanceId, string seriesNumber, string instanceNumber)
+        {
+            var folderPath = CombineWithinRoot(ConnectionStringHelper.GetConquestDicomRootFolder(), patientId);
+
+            var fileName = string.Format("{0}_{1}_{2}*.dcm", seriesInstanceId, seriesNumber, instanceNumber);
+            var files = Directory.GetFiles(folderPath, fileName);
+            // A missing file counts as already deleted.
+            if (files == null || files.Length == 0)
+                return true;
+
+            return DicomRepository.DeleteDicomFiles(files, true);
+        }
+
+
+        /// <summary>
+        /// Unlike the patient-folder overload, the birth date is always written, even when null.
+        /// </summary>
+        public static bool ModifyDioStorageDicomFile(string studyInstanceUID, string newPatientId, string newPatientName, string newReferringPhysician, string newStudyDescription, string newDob)
+        {
+            IDictionary<DicomTag, string> dict = new Dictionary<DicomTag, string>();
+            dict.Add(DicomTag.PatientID, newPatientId);
+            dict.Add(DicomTag.PatientName, newPatientName);
+            dict.Add(DicomTag.ReferringPhysicianName, newReferringPhysician);
+            dict.Add(DicomTag.StudyDescription, newStudyDescription);
+            dict.Add(DicomTag.PatientBirthDate, newDob);
+
+            return ModifyDioStorageDicomFile(studyInstanceUID, dict);
+        }
+
+        /// <summary>
+        /// Only files inside series subfolders are rewritten. Files lying directly in the study
+        /// folder are skipped. Each file is saved back to its own path.
+        /// </summary>
+        public static bool ModifyDioStorageDicomFile(string studyInstanceUID, IDictionary<DicomTag, string> newValues)
+        {
+            var folderPath = CombineWithinRoot(ConnectionStringHelper.GetDioStorageDicomRootFolder(), studyInstanceUID);
+
+            var seriesFolders = Directory.GetDirectories(folderPath);
+
+            List<DicomFileModel> dicomFileModels = new List<DicomFileModel>();
+            List<string> directoryPaths = new List<string>();
+            List<string> filePaths = new List<string>();
+            foreach (var seriesFolder in seriesFolders)
+            {
+                var dicomfilePaths = Directory.GetFiles(seriesFolder);
+                foreach (var filePath in dicomfilePaths)
+                {
+                    var dicomFileModel = DicomRepository.GetDicomFile(filePath);
+                    foreach (var token in newValues.Keys)
+                    {
+                        dicomFileModel.SetValue(token, newValues[token]);
+                    }
+
+                    dicomFileModels.Add(dicomFileModel);
+                    directoryPaths.Add(dicomFileModel.OriginalDirectoryName);
+                    filePaths.Add(dicomFileModel.OriginalFileName);
+                }
+            }
+
+            return DicomRepository.SaveDicomFiles(dicomFileModels.ToArray(), directoryPaths.ToArray(), filePaths.ToArray(), true, true);
+        }
+
+        public static bool DeleteDioStorageDicomFile(string studyInstanceUID)
+        {
+            var token = new[] { studyInstanceUID };
+            return DeleteDioStorageDicomFile(token);
+        }
+
+        public static bool DeleteDioStorageDicomFile(IEnumerable<string> listStudyInstanceUID)
+        {
+            return DeleteDioStorageDicomFile(listStudyInstanceUID.ToArray());
+        }
+
+        public static bool DeleteDioStorageDicomFile(string[] listStudyInstanceUID)
+        {
+            List<string> studyFolders = new List<string>();
+            List<string> dicomfilePaths = new List<string>();
+
+            foreach (var studyInstanceUID in listStudyInstanceUID)
+            {
+                var folderPath = CombineWithinRoot(ConnectionStringHelper.GetDioStorageDicomRootFolder(), studyInstanceUID);
+                studyFolders.Add(folderPath);
+                // Returns as soon as one study folder is missing, so no files are deleted for any
+                // study in the list, including those before it.
+                if (!Directory.Exists(folderPath))
+                    return true;
+
+
+                var seriesFolders = Directory.GetDirectories(folderPath);
+                foreach (var seriesFolder in seriesFolders)
+                {
+                    dicomfilePaths.AddRange(Directory.GetFiles(seriesFolder));
+                }
+
+                // Files lying directly in the study folder are deleted as well.
+                dicomfilePaths.AddRange(Directory.GetFiles(folderPath));
+            }
+            var ret = DicomRepository.DeleteDicomFiles(dicomfilePaths.ToArray(), true);
+            // Folder cleanup runs even when a file delete failed, and its result does not change
+            // the return value.
+            DicomRepository.DeleteEmptyFolders(studyFolders.ToArray(), true, true);
+            return ret;
+        }
+
+
+        public static bool ModifyDicomFile(string oldPatientId, string seriesInstaceUID, string studyInstanceUID, string newPatientId, string newPatientName, string newReferringPhysician, string newStudyDescription)
+        {
+            var token = new[] { seriesInstaceUID };
+            return ModifyDicomFile(oldPatientId, token, studyInstanceUID, newPatientId, newPatientName, newReferringPhysician, newStudyDescription);
+        }
+
+        public static bool ModifyDicomFile(string oldPatientId, IEnumerable<string> listSeriesInstaceUID, string studyInstanceUID, string newPatientId, string newPatientName, string newReferringPhysician, string newStudyDescription)
+        {
+            return ModifyDicomFile(oldPatientId, listSeriesInstaceUID.ToArray(), studyInstanceUID, newPatientId, newPatientName, newReferringPhysician, newStudyDescription);
+        }
+
+        /// <summary>
+        /// The birth date is never changed here.
+        /// </summary>
+        public static bool ModifyDicomFile(string oldPatientId, string[] listSeriesInstaceUID, string studyInstanceUID, string newPatientId, string newPatientName, string newReferringPhysician, string newStudyDescription)
+        {
+            IDictionary<DicomTag, string> dict = new Dictionary<DicomTag, string>();
+            dict.Add(DicomTag.PatientID, newPatientId);
+            dict.Add(DicomTag.PatientName, newPatientName);
+            dict.Add(DicomTag.ReferringPhysicianName, newReferringPhysician);
+            dict.Add(DicomTag.StudyDescription, newStudyDescription);
+
+            return ModifyDicomFile(oldPatientId, listSeriesInstaceUID.ToArray(), studyInstanceUID, dict);
+        }
+
+        public static bool ModifyDicomFile(string oldPatientId, IEnumerable<string> listSeriesInstaceUID, string studyInstanceUID, IDictionary<DicomTag, string> newValues)
+        {
+            return ModifyDicomFile(oldPatientId, listSeriesInstaceUID.ToArray(), studyInstanceUID, newValues);
+        }
+
+        public static bool ModifyDicomFile(string oldPatientId, string seriesInstaceUID, string studyInstanceUID, IDictionary<DicomTag, string> newValues)
+        {
+            var token = new[] { seriesInstaceUID };
+            return ModifyDicomFile(oldPatientId, token, studyInstanceUID, newValues);
+        }
+
+        /// <summary>
+        /// Edits both layouts in one save. Patient-folder files get a target folder from their new
+        /// PatientID. Study-folder files are saved back where they were read.
+        /// </summary>
+        public static bool ModifyDicomFile(string oldPatientId, string[] listSeriesInstaceUID, string studyInstanceUID, IDictionary<DicomTag, string> newValues)
+        {
+            var folderPath1 = CombineWithinRoot(ConnectionStringHelper.GetConquestDicomRootFolder(), oldPatientId);
+
+            string[] serieInstanceUIDFiles = new string[listSeriesInstaceUID.Length];
+            int i = 0;
+            foreach (var seriesInstanceUID in listSeriesInstaceUID)
+            {
+                serieInstanceUIDFiles[i++] = string.Format("{0}_*.dcm", seriesInstanceUID);
+            }
+            var filePath1 = serieInstanceUIDFiles.SelectMany(f => Directory.GetFiles(folderPath1, f)).ToArray();
+
+            List<DicomFileModel> dicomFileModels = new List<DicomFileModel>();
+            List<string> directoryPaths = new List<string>();
+            List<string> filePaths = new List<string>();
+            foreach (var path in filePath1)
+            {
+                var dicomFileModel = DicomRepository.GetDicomFile(path);
+
+                foreach (var token in newValues.Keys)
+                {
+                    dicomFileModel.SetValue(token, newValues[token]);
+                }
+                var patientId = dicomFileModel.GetValue(DicomTag.PatientID);
+                // Computed after the tags are set, so the new PatientID picks the target folder.
+                var folderPath = CombineWithinRoot(ConnectionStringHelper.GetConquestDicomRootFolder(), patientId);
+
+                dicomFileModels.Add(dicomFileModel);
+                directoryPaths.Add(folderPath);
+                filePaths.Add(dicomFileModel.OriginalFileName);
+            }
+
+            // Both folders must exist. A missing one throws before anything is saved.
+            var folderPath2 = CombineWithinRoot(ConnectionStringHelper.GetDioStorageDicomRootFolder(), studyInstanceUID);
+            var seriesFolders = Directory.GetDirectories(folderPath2);
+            foreach (var seriesFolder in seriesFolders)
+            {
+                var dicomfilePaths = Directory.GetFiles(seriesFolder);
+                foreach (var filePath in dicomfilePaths)
+                {
+                    var dicomFileModel = DicomRepository.GetDicomFile(filePath);
+                    foreach (var token in newValues.Keys)
+                    {
+                        dicomFileModel.SetValue(token, newValues[token]);
+                    }
+
+                    dicomFileModels.Add(dicomFileModel);
+                    directoryPaths.Add(dicomFileModel.OriginalDirectoryName);
+                    filePaths.Add(dicomFileModel.OriginalFileName);
+                }
+            }
+
+
+            // Directory, file and model lists stay in the same order, one entry per file.
+            return DicomRepository.SaveDicomFiles(dicomFileModels.ToArray(), directoryPaths.ToArray(), filePaths.ToArray(), true, true);
+        }
+
+        public static bool DeleteDicomFile(string patientId, IEnumerable<string> listSeriesInstaceUID, string studyInstanceUID)
+        {
+            return DeleteDicomFile(patientId, listSeriesInstaceUID.ToArray(), studyInstanceUID);
+        }
+
+        /// <summary>
+        /// Removes the series from the patient folder and every series subfolder of the study, then
+        /// tries to remove both folders if they are empty.
+        /// </summary>
+        public static bool DeleteDicomFile(string patientId, string[] listSeriesInstaceUID, string studyInstanceUID)
+        {
+            List<string> dicomfilePaths = new List<string>();
+            var folderPath1 = CombineWithinRoot(ConnectionStringHelper.GetConquestDicomRootFolder(), patientId);
+
+            string[] serieInstanceUIDFiles = new string[listSeriesInstaceUID.Length];
+            int i = 0;
+            foreach (var seriesInstanceUID in listSeriesInstaceUID)
+            {
+                serieInstanceUIDFiles[i++] = string.Format("{0}_*.dcm", seriesInstanceUID);
+            }
+            // The wildcard pattern is the same as in the patient-folder modify, so any file
+            // matched there is also removed here.
+            dicomfilePaths.AddRange(serieInstanceUIDFiles.SelectMany(f => Directory.GetFiles(folderPath1, f)));
+
+
+            var folderPath2 = CombineWithinRoot(ConnectionStringHelper.GetDioStorageDicomRootFolder(), studyInstanceUID);
+            var seriesFolders = Directory.GetDirectories(folderPath2);
+            foreach (var seriesFolder in seriesFolders)
+            {
+                dicomfilePaths.AddRange(Directory.GetFiles(seriesFolder));
+            }
+
+            // Folder cleanup runs whatever the delete result was. Only the file delete result is
+            // returned.
+            var ret = DicomRepository.DeleteDicomFiles(dicomfilePaths.ToArray(), true);
+            DicomRepository.DeleteEmptyFolder(folderPath1, true, true);
+            DicomRepository.DeleteEmptyFolder(folderPath2, true, true);
+            return ret;
+        }
+
+        /// <summary>
+        /// Rejects names such as ".." or absolute paths that would resolve outside the root. The
+        /// root is compared with a trailing separator so that a sibling such as "root2" does not
+        /// pass for "root".
+        /// </summary>
+        private static string CombineWithinRoot(string rootFolder, string name)
+        {
+            var folderPath = Path.Combine(rootFolder, name);
+            // An empty root is treated as the current directory.
+            var rootFullPath = Path.GetFullPath(string.IsNullOrEmpty(rootFolder) ? "." : rootFolder)
+                .TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            var fullPath = Path.GetFullPath(folderPath);
+            // The comparison ignores case, in line with Windows paths.
+            if (!fullPath.StartsWith(rootFullPath, StringComparison.OrdinalIgnoreCase))
+                throw new ArgumentException("Path is outside the DICOM root folder.", "name");
+            // Returns the combined path, which may be relative, rather than the full path.
+            return folderPath;
+        }
+    }
+}

@@ -1,0 +1,235 @@
+using System;
+using System.Collections.Generic;
+using System.Data.OleDb;
+using System.Web;
+
+namespace FastPACSAdmin.Helpers
+{
+    public static class QueryHelper
+    {
+        public static string GeneratePatientUpdateQuery(string oldID, string newID, string patientName, bool updatePatientID)
+        {
+            if (updatePatientID)
+                return String.Format("UPDATE DICOMPatients SET PATIENTID='{1}', PATIENTNAM='{2}' WHERE PATIENTID='{0}'", oldID, newID, patientName);
+            else
+                return String.Format("UPDATE DICOMPatients SET PATIENTNAM='{1}' WHERE PATIENTID='{0}'", newID, patientName);
+        }
+
+        public static KeyValuePair<string, List<OleDbParameter>> GeneratePatientUpdateCommand(string oldID, string newID, string patientName, string patientDOB, bool updatePatientID)
+        {
+            if (updatePatientID)
+            {
+                var commandText = String.Format("UPDATE DICOMPatients SET PATIENTID=?, PATIENTNAM=?,PATIENTBIR=? WHERE PATIENTID=?", oldID, newID, patientName, patientDOB);
+                var parameters = new List<OleDbParameter>()
+                {
+                    new OleDbParameter("NEWID", newID),
+                    new OleDbParameter("PATIENTNAM", patientName),
+                    new OleDbParameter("PATIENTBIR", patientDOB),
+                    new OleDbParameter("OLDID", oldID),
+                };
+                return new KeyValuePair<string, List<OleDbParameter>>(commandText, parameters);
+            }
+            else
+            {
+                var commandText = String.Format("UPDATE DICOMPatients SET PATIENTNAM=?, PATIENTBIR=? WHERE PATIENTID=?", oldID, newID, patientName);
+                var parameters = new List<OleDbParameter>()
+                {
+                    new OleDbParameter("PATIENTNAM", patientName),
+                    new OleDbParameter("PATIENTBIR", patientDOB),
+                    new OleDbParameter("OLDID", oldID),
+                };
+                return new KeyValuePair<string, List<OleDbParameter>>(commandText, parameters);
+            }
+        }
+
+        public static string GeneratePatientInsertQuery(string oldPatientID, string newPatientID)
+        {
+            return String.Format(@"INSERT INTO DICOMPatients
+                                                    (PATIENTID,PATIENTNAM,PATIENTBIR,PATIENTSEX,ACCESSTIME,QTIMESTAMP,QFLAGS,QSPARE)
+                                                    SELECT '{1}',PATIENTNAM,PATIENTBIR,PATIENTSEX,ACCESSTIME,QTIMESTAMP,QFLAGS,QSPARE
+                                                    FROM DICOMPatients
+                                                    WHERE PATIENTID='{0}'", oldPatientID, newPatientID);
+        }
+
+        public static KeyValuePair<string, List<OleDbParameter>> GeneratePatientInsertCommand(string oldPatientID, string newPatientID, string newPatientName, string newPatientDOB)
+        {
+            var commandText = String.Format(@"INSERT INTO DICOMPatients
+                                                    (PATIENTID,PATIENTNAM,PATIENTBIR,PATIENTSEX,ACCESSTIME,QTIMESTAMP,QFLAGS,QSPARE)
+                                                    SELECT ?,?,?,PATIENTSEX,ACCESSTIME,QTIMESTAMP,QFLAGS,QSPARE
+                                                    FROM DICOMPatients
+                                                    WHERE PATIENTID=?", oldPatientID, newPatientID);
+            var parameters = new List<OleDbParameter>()
+            {
+                new OleDbParameter("NEWID", newPatientID),
+                new OleDbParameter("PATIENTNAM", newPatientName),
+                new OleDbParameter("PATIENTBIR", newPatientDOB),
+                new OleDbParameter("OLDID", oldPatientID),
+            };
+            return new KeyValuePair<string, List<OleDbParameter>>(commandText, parameters);
+        }
+
+        public static string GeneratePatientDeleteQuery(string patientID)
+        {
+            return String.Format("DELETE FROM DICOMPatients WHERE PATIENTID='{0}'", patientID);
+        }
+
+        public static KeyValuePair<string, List<OleDbParameter>> GeneratePatientDeleteCommand(string patientID)
+        {
+            var commandText = String.Format("DELETE FROM DICOMPatients WHERE PATIENTID=?", patientID);
+            var parameters = new List<OleDbParameter>()
+            {
+                new OleDbParameter("PATIENTID", patientID)
+            };
+            return new KeyValuePair<string, List<OleDbParameter>>(commandText, parameters);
+        }
+
+        public static string GenerateStudyUpdateQuery(Models.StudyUpdateModel saveModel, string StudyInstanceUID)
+        {
+            return String.Format("UPDATE DICOMStudies SET STUDYDESCR='{1}', REFERPHYSI='{2}', PATIENTID='{3}', PATIENTNAM='{4}' WHERE STUDYINSTA='{0}'",
+                StudyInstanceUID, saveModel.StudyDescription, saveModel.ReferPhysi, saveModel.NewPatientID, saveModel.PatientName);
+        }
+
+        public static KeyValuePair<string, List<OleDbParameter>> GenerateStudyUpdateCommand(Models.StudyUpdateModel saveModel, string StudyInstanceUID)
+        {
+            var commandText = String.Format("UPDATE DICOMStudies SET STUDYDESCR=?, REFERPHYSI=?, PATIENTID=?, PATIENTNAM=?, PATIENTBIR=? WHERE STUDYINSTA=?");
+
+            var parameters = new List<OleDbParameter>()
+            {
+                new OleDbParameter("STUDYDESCR", saveModel.StudyDescription),
+                new OleDbParameter("REFERPHYSI", saveModel.ReferPhysi),
+                new OleDbParameter("PATIENTID", saveModel.NewPatientID),
+                new OleDbParameter("PATIENTNAM", saveModel.PatientName),
+                new OleDbParameter("PATIENTBIR", saveModel.PatientDOB),
+                new OleDbParameter("STUDYINSTA", saveModel.StudyInstanceUID),
+            };
+
+            return new KeyValuePair<string, List<OleDbParameter>>(commandText, parameters);
+        }
+
+        public static KeyValuePair<string, List<OleDbParameter>> GenerateStudyUpdateNameCommand(string PatientName, string PatientDOB, string StudyInstanceUID)
+        {
+            var commandText = String.Format("UPDATE DICOMStudies SET PATIENTNAM=?, PATIENTBIR=? WHERE STUDYINSTA=?");
+
+            var parameters = new List<OleDbParameter>()
+            {
+                new OleDbParameter("PATIENTNAM", PatientName),
+                new OleDbParameter("PATIENTBIR", PatientDOB),
+                new OleDbParameter("STUDYINSTA", StudyInstanceUID),
+            };
+
+            return new KeyValuePair<string, List<OleDbParameter>>(commandText, parameters);
+        }
+
+        public static string GenerateSeriesUpdateQuery(Models.StudyUpdateModel saveModel, string StudyInstanceUID)
+        {
+            return String.Format("UPDATE DICOMSeries SET STUDYDESCR='{1}', SERIESPAT='{2}', PATIENTNAM='{3}' WHERE STUDYINSTA='{0}'", StudyInstanceUID, saveModel.StudyDescription, saveModel.NewPatientID, saveModel.PatientName);
+        }
+
+        public static KeyValuePair<string, List<OleDbParameter>> GenerateSeriesUpdateCommand(Models.StudyUpdateModel saveModel, string StudyInstanceUID)
+        {
+            var commandText = String.Format("UPDATE DICOMSeries SET STUDYDESCR=?, SERIESPAT=?, PATIENTNAM=?, PATIENTBIR=? WHERE STUDYINSTA=?");
+
+            var parameters = new List<OleDbParameter>()
+            {
+                new OleDbParameter("STUDYDESCR", saveModel.StudyDescription),
+                new OleDbParameter("SERIESPAT", saveModel.NewPatientID),
+                new OleDbParameter("PATIENTNAM", saveModel.PatientName),
+                new OleDbParameter("PATIENTBIR", saveModel.PatientDOB),
+                new OleDbParameter("STUDYINSTA", saveModel.StudyInstanceUID),
+            };
+
+            return new KeyValuePair<string, List<OleDbParameter>>(commandText, parameters);
+        }
+
+        public static KeyValuePair<string, List<OleDbParameter>> GenerateSeriesUpdateNameCommand(string PatientName, string PatientDOB, string StudyInstanceUID)
+        {
+            var commandText = String.Format("UPDATE DICOMSeries SET PATIENTNAM=?, PATIENTBIR=? WHERE STUDYINSTA=?");
+
+            var parameters = new List<OleDbParameter>()
+            {
+                new OleDbParameter("PATIENTNAM", PatientName),
+                new OleDbParameter("PATIENTBIR", PatientDOB),
+                new OleDbParameter("STUDYINSTA", StudyInstanceUID),
+            };
+
+            return new KeyValuePair<string, List<OleDbParameter>>(commandText, parameters);
+        }
+
+        public static string GenerateImagesUpdateQuery(Models.StudyUpdateModel saveModel, string StudyInstanceUID)
+        {
+            return String.Format("UPDATE DICOMImages SET STUDYDESCR='{1}', IMAGEPAT='{2}', PATIENTNAM='{3}' WHERE STUDYINSTA='{0}'",
+                StudyInstanceUID, saveModel.StudyDescription, saveModel.NewPatientID, saveModel.PatientName);
+        }
+
+        public static KeyValuePair<string, List<OleDbParameter>> GenerateImagesUpdateCommand(Models.StudyUpdateModel saveModel, string StudyInstanceUID)
+        {
+            var commandText = String.Format("UPDATE DICOMImages SET STUDYDESCR=?, IMAGEPAT=?, PATIENTNAM=?, PATIENTBIR=? WHERE STUDYINSTA=?");
+
+            var parameters = new List<OleDbParameter>()
+            {
+                new OleDbParameter("STUDYDESCR", saveModel.StudyDescription),
+                new OleDbParameter("IMAGEPAT", saveModel.NewPatientID),
+                new OleDbParameter("PATIENTNAM", saveModel.PatientName),
+                new OleDbParameter("PATIENTBIR", saveModel.PatientDOB),
+                new OleDbParameter("STUDYINSTA", saveModel.StudyInstanceUID),
+            };
+
+            return new KeyValuePair<string, List<OleDbParameter>>(commandText, parameters);
+        }
+
+        public static KeyValuePair<string, List<OleDbParameter>> GenerateImagesUpdateNameCommand(string PatientName, string PatientDOB, string StudyInstanceUID)
+        {
+            var commandText = String.Format("UPDATE DICOMImages SET PATIENTNAM=?, PATIENTBIR=? WHERE STUDYINSTA=?");
+
+            var parameters = new List<OleDbParameter>()
+            {
+                new OleDbParameter("PATIENTNAM", PatientName),
+                new OleDbParameter("PATIENTBIR", PatientDOB),
+                new OleDbParameter("STUDYINSTA", StudyInstanceUID),
+            };
+
+            return new KeyValuePair<string, List<OleDbParameter>>(commandText, parameters);
+        }
+
+        public static string GenerateDIOStorageUpdateQuery(string patientID, string patientName, string studyInstanceUID)
+        {
+            return String.Format("UPDATE DICOMSTUDY SET PATIENTID='{0}', PATIENTNAME='{1}' WHERE PATH='{2}';", patientID, patientName, studyInstanceUID);
+        }
+
+        public static KeyValuePair<string, List<OleDbParameter>> GenerateDIOStorageUpdateCommand(string patientID, string patientName, string studyInstanceUID)
+        {
+            var commandText = patientName != null ?
+                String.Format("UPDATE DICOMSTUDY SET PATIENTID=?, PATIENTNAME=? WHERE PATH=?;") :
+                String.Format("UPDATE DICOMSTUDY SET PATIENTID=? WHERE PATH=?;");
+
+            var parameters = new List<OleDbParameter>()
+            {
+                new OleDbParameter("PATIENTID", patientID)
+            };
+            if (patientName != null)
+            {
+                parameters.Add(new OleDbParameter("PATIENTNAME", patientName));
+            }
+            parameters.Add(new OleDbParameter("PATH", studyInstanceUID));
+
+            return new KeyValuePair<string, List<OleDbParameter>>(commandText, parameters);
+        }
+
+        public static KeyValuePair<string, List<OleDbParameter>> GenerateDIOStorageUpdateNameCommand(string patientName, string studyInstanceUID)
+        {
+            var commandText = String.Format("UPDATE DICOMSTUDY SET PATIENTNAME=? WHERE PATH=?;");
+            var parameters = new List<OleDbParameter>()
+            {
+                new OleDbParameter("PATIENTNAME", patientName),
+                new OleDbParameter("PATH", studyInstanceUID),
+            };
+
+            return new KeyValuePair<string, List<OleDbParameter>>(commandText, parameters);
+        }
+
+        public static string GenerateDeleteQuery(string tableName, string where)
+        {
+            return String.Format("DELETE FROM {0} {1}", tableName, where);
+        }
+    }
+}
