@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Dicom;
-using Dicom.Imaging;
-using Dicom.Log;
 using System.IO;
 using System.Security.AccessControl;
 using System.Security.Principal;
