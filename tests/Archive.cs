@@ -4,6 +4,8 @@ using System.Data;
 using System.IO;
 using System.Linq;
 using Dicom;
+using log4net.Appender;
+using log4net.Config;
 using Mono.Data.Sqlite;
 using Xunit;
 
@@ -22,8 +24,16 @@ namespace FastPACSAdmin.Tests
         protected const string ConquestFolder = "archive/conquest";
         protected const string DioFolder = "archive/dio";
 
+        private static readonly MemoryAppender log = new MemoryAppender();
+
+        static Archive()
+        {
+            BasicConfigurator.Configure(log);
+        }
+
         protected Archive()
         {
+            log.Clear();
             Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
             if (Directory.Exists("archive"))
                 Directory.Delete("archive", true);
@@ -88,6 +98,11 @@ namespace FastPACSAdmin.Tests
         protected static string[] Files(string folder)
         {
             return Directory.Exists(folder) ? Directory.GetFiles(folder, "*", SearchOption.AllDirectories) : new string[0];
+        }
+
+        protected static string[] LogEntries()
+        {
+            return log.GetEvents().Select(e => e.Level + " " + e.RenderedMessage).ToArray();
         }
 
         protected static string[] DGateLog()

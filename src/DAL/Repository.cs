@@ -257,7 +257,7 @@ namespace FastPACSAdmin.DAL
                 else
                 {
                     sqlStatement = QueryHelper.GeneratePatientUpdateCommand(SendModel.OldPatientID, SendModel.NewPatientID, SendModel.PatientName, SendModel.PatientDOB, SendModel.UpdatePatientID);
-                    Rollback = QueryHelper.GeneratePatientUpdateCommand(RollbackModel.OldPatientID, RollbackModel.NewPatientID, RollbackModel.PatientName, SendModel.PatientDOB, SendModel.UpdatePatientID);
+                    Rollback = QueryHelper.GeneratePatientUpdateCommand(RollbackModel.OldPatientID, RollbackModel.NewPatientID, RollbackModel.PatientName, RollbackModel.PatientDOB, SendModel.UpdatePatientID);
                     DBAccessHelper.ExecuteQueryWithParametersDBase(sqlStatement.Key, sqlStatement.Value);
                     PACSQueriesForRollback.Add(Rollback);
                 }
@@ -415,8 +415,9 @@ namespace FastPACSAdmin.DAL
                 DBAccessHelper.ExecuteQueryDBase(QueryHelper.GenerateDeleteQuery("DICOMImages", string.Format("WHERE STUDYINSTA='{0}'", EscapeSql(id))));
                 rollBackPACS.AddRange(DeleteCommands);
 
-                DBAccessHelper.GenerateRollbackDeleteQueryAccess("DICOMSTUDY", string.Format("WHERE PATH='{0}'", EscapeSql(id)));
+                DeleteCommands = DBAccessHelper.GenerateRollbackDeleteQueryAccess("DICOMSTUDY", string.Format("WHERE PATH='{0}'", EscapeSql(id)));
                 DBAccessHelper.ExecuteQueryAccessDB(QueryHelper.GenerateDeleteQuery("DICOMSTUDY", string.Format("WHERE PATH='{0}'", EscapeSql(id))));
+                rollBackAccessDB.AddRange(DeleteCommands);
 
                 // Files are deleted last, so that a failure here can still be undone by restoring
                 // the database rows.
@@ -433,13 +434,13 @@ namespace FastPACSAdmin.DAL
                     {
                         DBAccessHelper.ExecuteQueryAccessDB(rollback);
                     }
-                    DicomLogHelper.LogDeleteOperationError(id, currentStudy.PatientID, currentStudy.PatientID);
+                    DicomLogHelper.LogDeleteOperationError(id, currentStudy.PatientID, currentStudy.PatientName);
                     return "Error occured: Files not deleted";
                 }
                 else
                 {
                     // Only after the files are deleted does the method go on to return success.
-                    DicomLogHelper.LogDeleteOperation(id, currentStudy.PatientID, currentStudy.PatientID);
+                    DicomLogHelper.LogDeleteOperation(id, currentStudy.PatientID, currentStudy.PatientName);
                 }
             }
             catch (Exception ex)
@@ -455,7 +456,7 @@ namespace FastPACSAdmin.DAL
                 {
                     DBAccessHelper.ExecuteQueryAccessDB(rollback);
                 }
-                DicomLogHelper.LogDeleteOperationError(id, currentStudy.PatientID, currentStudy.PatientID);
+                DicomLogHelper.LogDeleteOperationError(id, currentStudy.PatientID, currentStudy.PatientName);
                 return "Error occured: " + ex.Message;
             }
 
