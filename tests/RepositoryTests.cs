@@ -1,4 +1,5 @@
 using System;
+using System.Data;
 using System.IO;
 using System.Linq;
 using Dicom;
@@ -63,7 +64,7 @@ namespace FastPACSAdmin.Tests
                 "--movestudy:CONQUEST,DIOSTORAGE,P1:1.2.3",
             }, DGateLog());
             Assert.Empty(Files(DioFolder));
-            var row = Sql(Dio, "SELECT * FROM DICOMSTUDY").Rows.Cast<System.Data.DataRow>().Single();
+            var row = Sql(Dio, "SELECT * FROM DICOMSTUDY").Rows.Cast<DataRow>().Single();
             Assert.Equal(new object[] { "1.2.3", "P1", "Patient^New" }, row.ItemArray);
             Assert.Contains("INFO Modified study with StudyInstanceUID = '1-2-3', PatientID = 'P1', PatientName = 'Patient^Old': " + Environment.NewLine + "- changed PatientName from 'Patient^Old' to 'Patient^New'" + Environment.NewLine + "- changed PatientBirthDate from '1980-01-31' to '1990-02-15'", LogEntries()[0]);
         }
@@ -99,7 +100,7 @@ namespace FastPACSAdmin.Tests
         }
 
         [Fact]
-        public void DeleteStudyDGateRemovesTheStudyFromDioStorageAndConquest()
+        public void DeleteStudyDGateRemovesTheStudyFromDioStorageAndHasDGateDeleteIt()
         {
             AddStudy("P1", "Patient^Old", "19800131", "1.2.3", "20200101", "1.2.3.1");
             AddStudy("P1", "Patient^Old", "19800131", "1.2.4", "20200101", "1.2.4.1");
@@ -109,7 +110,7 @@ namespace FastPACSAdmin.Tests
             Assert.Equal(new[] { "--deletestudy:P1:1.2.3" }, DGateLog());
             Assert.Equal(new[] { "INFO Deleted study with StudyInstanceUID = '1.2.3', PatientID = 'P1', PatientName = 'Patient^Old', PatientBirthDate = '1980-01-31'" }, LogEntries().Where(e => e.Contains("study")));
             Assert.False(Directory.Exists(Path.Combine(DioFolder, "1.2.3")));
-            Assert.Equal("1.2.4", Sql(Dio, "SELECT PATH FROM DICOMSTUDY").Rows.Cast<System.Data.DataRow>().Single()[0]);
+            Assert.Equal("1.2.4", Sql(Dio, "SELECT PATH FROM DICOMSTUDY").Rows.Cast<DataRow>().Single()[0]);
         }
 
         [Fact]
@@ -141,9 +142,9 @@ namespace FastPACSAdmin.Tests
             Assert.Equal("success", Repository.DeleteStudy("1-2-3"));
 
             foreach (var table in new[] { "DICOMStudies", "DICOMSeries", "DICOMImages" })
-                Assert.Equal("1.2.4", Sql(Conquest, "SELECT STUDYINSTA FROM " + table).Rows.Cast<System.Data.DataRow>().Single()[0]);
+                Assert.Equal("1.2.4", Sql(Conquest, "SELECT STUDYINSTA FROM " + table).Rows.Cast<DataRow>().Single()[0]);
             Assert.Equal(1, Sql(Conquest, "SELECT * FROM DICOMPatients").Rows.Count);
-            Assert.Equal("1.2.4", Sql(Dio, "SELECT PATH FROM DICOMSTUDY").Rows.Cast<System.Data.DataRow>().Single()[0]);
+            Assert.Equal("1.2.4", Sql(Dio, "SELECT PATH FROM DICOMSTUDY").Rows.Cast<DataRow>().Single()[0]);
             Assert.Equal(new[] { Path.Combine(ConquestFolder, "P1", "1.2.4.1_0001_000001.dcm") }, Files(ConquestFolder));
             Assert.Equal(new[] { "INFO Deleted study with StudyInstanceUID = '1.2.3', PatientID = 'P1', PatientName = 'Patient^Old'" }, LogEntries());
             Assert.False(Directory.Exists(Path.Combine(DioFolder, "1.2.3")));
@@ -162,7 +163,7 @@ namespace FastPACSAdmin.Tests
             Assert.Equal("Error during file modifications. Please, see in log the cause of problem.", Repository.EditStudy(Edit("P2")));
 
             for (int i = 0; i < tables.Length; i++)
-                Assert.Equal(before[i].Rows.Cast<System.Data.DataRow>().Select(r => r.ItemArray), Sql(Conquest, "SELECT * FROM " + tables[i] + " ORDER BY 1, 2").Rows.Cast<System.Data.DataRow>().Select(r => r.ItemArray));
+                Assert.Equal(before[i].Rows.Cast<DataRow>().Select(r => r.ItemArray), Sql(Conquest, "SELECT * FROM " + tables[i] + " ORDER BY 1, 2").Rows.Cast<DataRow>().Select(r => r.ItemArray));
             Assert.Empty(DGateLog());
         }
 

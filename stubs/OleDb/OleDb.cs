@@ -49,11 +49,6 @@ namespace System.Data.OleDb
 
     public class OleDbParameterCollection : List<OleDbParameter>
     {
-        public new void AddRange(IEnumerable<OleDbParameter> parameters)
-        {
-            base.AddRange(parameters);
-        }
-
         public OleDbParameter AddWithValue(string name, object value)
         {
             var parameter = new OleDbParameter(name, value);
