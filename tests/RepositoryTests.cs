@@ -150,17 +150,20 @@ namespace FastPACSAdmin.Tests
             Assert.False(Directory.Exists(Path.Combine(DioFolder, "1.2.3")));
         }
 
-        [Fact]
-        public void EditStudyRestoresTheTablesWhenTheFilesCannotBeChanged()
+        [Theory]
+        [InlineData("P2", true)]  // the study moves onto an existing patient
+        [InlineData("P9", false)] // the patient's only study: its row is renamed in place
+        public void EditStudyRestoresTheTablesWhenTheFilesCannotBeChanged(string newPatientId, bool otherStudy)
         {
             AddStudy("P1", "Patient^Old", "19800131", "1.2.3", "20200101", "1.2.3.1");
-            AddStudy("P1", "Patient^Old", "19800131", "1.2.4", "20200101", "1.2.4.1");
+            if (otherStudy)
+                AddStudy("P1", "Patient^Old", "19800131", "1.2.4", "20200101", "1.2.4.1");
             AddStudy("P2", "Other^Pat", "19700505", "1.2.5", "20200101", "1.2.5.1");
-            Directory.CreateDirectory(Path.Combine(ConquestFolder, "P2", "1.2.3.1_0001_000001.dcm"));
+            Directory.CreateDirectory(Path.Combine(ConquestFolder, newPatientId, "1.2.3.1_0001_000001.dcm"));
             var tables = new[] { "DICOMPatients", "DICOMStudies", "DICOMSeries", "DICOMImages" };
             var before = tables.Select(t => Sql(Conquest, "SELECT * FROM " + t + " ORDER BY 1, 2")).ToArray();
 
-            Assert.Equal("Error during file modifications. Please, see in log the cause of problem.", Repository.EditStudy(Edit("P2")));
+            Assert.Equal("Error during file modifications. Please, see in log the cause of problem.", Repository.EditStudy(Edit(newPatientId)));
 
             for (int i = 0; i < tables.Length; i++)
                 Assert.Equal(before[i].Rows.Cast<DataRow>().Select(r => r.ItemArray), Sql(Conquest, "SELECT * FROM " + tables[i] + " ORDER BY 1, 2").Rows.Cast<DataRow>().Select(r => r.ItemArray));

@@ -257,7 +257,7 @@ namespace FastPACSAdmin.DAL
                 else
                 {
                     sqlStatement = QueryHelper.GeneratePatientUpdateCommand(SendModel.OldPatientID, SendModel.NewPatientID, SendModel.PatientName, SendModel.PatientDOB, SendModel.UpdatePatientID);
-                    Rollback = QueryHelper.GeneratePatientUpdateCommand(RollbackModel.OldPatientID, RollbackModel.NewPatientID, RollbackModel.PatientName, RollbackModel.PatientDOB, SendModel.UpdatePatientID);
+                    Rollback = QueryHelper.GeneratePatientUpdateCommand(SendModel.UpdatePatientID ? SendModel.NewPatientID : RollbackModel.OldPatientID, RollbackModel.NewPatientID, RollbackModel.PatientName, RollbackModel.PatientDOB, SendModel.UpdatePatientID);
                     DBAccessHelper.ExecuteQueryWithParametersDBase(sqlStatement.Key, sqlStatement.Value);
                     PACSQueriesForRollback.Add(Rollback);
                 }
