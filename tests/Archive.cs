@@ -40,6 +40,8 @@ namespace FastPACSAdmin.Tests
             Directory.CreateDirectory(ConquestFolder);
             Directory.CreateDirectory(DioFolder);
             File.Delete("dgate.log");
+            Environment.SetEnvironmentVariable("DGATE_ERRORS", null);
+            Environment.SetEnvironmentVariable("DGATE_FAILS", null);
             Sql(Conquest, File.ReadAllText("conquest.sql"));
             Sql(Dio, File.ReadAllText("diostorage.sql"));
         }

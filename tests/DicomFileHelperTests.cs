@@ -1,6 +1,9 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Threading.Tasks;
 using Dicom;
+using FastPACSAdmin.DAL;
 using FastPACSAdmin.Helpers;
 using Xunit;
 
@@ -68,9 +71,38 @@ namespace FastPACSAdmin.Tests
         }
 
         [Fact]
+        public void DeleteDioStorageDicomFileLeavesNoFolderThatKeepsFilesDeeperDown()
+        {
+            AddStudy("P1", "Patient^Old", "19800131", "1.2.3", "20200101", "1.2.3.1");
+            var kept = Path.Combine(DioFolder, "1.2.3", "1.2.3.1", "thumbnails", "1.png");
+            Directory.CreateDirectory(Path.GetDirectoryName(kept));
+            File.WriteAllText(kept, "");
+
+            var delete = Task.Run(() => DicomFileHelper.DeleteDioStorageDicomFile("1.2.3"));
+
+            Assert.True(delete.Wait(TimeSpan.FromSeconds(60)) && delete.Result);
+            Assert.Equal(new[] { kept }, Files(DioFolder));
+        }
+
+        [Fact]
         public void DeleteDioStorageDicomFileAcceptsAStudyThatIsNotStored()
         {
-            Assert.True(DicomFileHelper.DeleteDioStorageDicomFile(new List<string> { "9.9.9" }));
+            AddStudy("P1", "Patient^Old", "19800131", "1.2.3", "20200101", "1.2.3.1");
+
+            Assert.True(DicomFileHelper.DeleteDioStorageDicomFile(new List<string> { "9.9.9", "1.2.3" }));
+            Assert.Empty(Files(DioFolder));
+        }
+
+        [Fact]
+        public void SaveDicomFileKeepsTheFileSavedOverItsOriginalInTheSameFolder()
+        {
+            AddStudy("P1", "Patient^Old", "19800131", "1.2.3", "20200101", "1.2.3.1");
+            var path = Path.Combine(ConquestFolder, "P1", "1.2.3.1_0001_000001.dcm");
+            var model = DicomRepository.GetDicomFile(path);
+            model.SetValue(DicomTag.PatientName, "Patient^New");
+
+            Assert.True(DicomRepository.SaveDicomFile(model, Path.Combine(ConquestFolder, "P1") + "/", model.OriginalFileName));
+            Assert.Equal("Patient^New", Tag(path, DicomTag.PatientName));
         }
     }
 }

@@ -72,5 +72,14 @@ namespace FastPACSAdmin.Tests
             Assert.Equal("Old description", form.StudyDescription);
             Assert.Equal(new DateTime(1980, 1, 31), form.PatientDOB);
         }
+
+        [Fact]
+        public void EveryPostActionChecksTheAntiForgeryToken()
+        {
+            var posts = typeof(PatientsController).GetMethods().Where(m => m.IsDefined(typeof(HttpPostAttribute), false)).ToList();
+
+            Assert.Equal(2, posts.Count);
+            Assert.All(posts, m => Assert.True(m.IsDefined(typeof(ValidateAntiForgeryTokenAttribute), false), m.Name));
+        }
     }
 }

@@ -2,8 +2,10 @@ using System;
 using System.Data;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Dicom;
 using FastPACSAdmin.DAL;
+using FastPACSAdmin.Helpers;
 using FastPACSAdmin.Models;
 using Xunit;
 
@@ -88,6 +90,32 @@ namespace FastPACSAdmin.Tests
         }
 
         [Fact]
+        public void EditStudyDGateKeepsTheCopiesWhenTheyCannotBeAddedAgain()
+        {
+            AddStudy("P1", "Patient^Old", "19800131", "1.2.3", "20200101", "1.2.3.1");
+            Environment.SetEnvironmentVariable("DGATE_FAILS", "--addlocalfile");
+
+            Assert.Equal("Error occured. Please, see log to find the cause of problem.", Repository.EditStudyDGate(Edit("P2")));
+
+            var copy = DGateLog().Single(l => l.StartsWith("--addlocalfile:")).Substring("--addlocalfile:".Length);
+            Assert.Equal("P2", Tag(copy, DicomTag.PatientID));
+            Assert.DoesNotContain(DGateLog(), l => l.StartsWith("--movestudy"));
+            File.Delete(copy);
+        }
+
+        [Fact]
+        public void EditStudyDGateReadsAllThatDGateWritesToStandardError()
+        {
+            AddStudy("P1", "Patient^Old", "19800131", "1.2.3", "20200101", "1.2.3.1");
+            Environment.SetEnvironmentVariable("DGATE_ERRORS", "200000");
+
+            var edit = Task.Run(() => Repository.EditStudyDGate(Edit("P1")));
+
+            Assert.True(edit.Wait(TimeSpan.FromSeconds(60)));
+            Assert.Equal("success", edit.Result);
+        }
+
+        [Fact]
         public void EditStudyDGateRefusesAValueWithADoubleQuote()
         {
             AddStudy("P1", "Patient^Old", "19800131", "1.2.3", "20200101", "1.2.3.1");
@@ -114,6 +142,16 @@ namespace FastPACSAdmin.Tests
         }
 
         [Fact]
+        public void DeleteStudyDGateReportsAFailureOfDGate()
+        {
+            AddStudy("P1", "Patient^Old", "19800131", "1.2.3", "20200101", "1.2.3.1");
+            Environment.SetEnvironmentVariable("DGATE_FAILS", "--deletestudy");
+
+            Assert.Equal("Error occured. Please see log to detect cause of problem.", Repository.DeleteStudyDGate("1-2-3"));
+            Assert.Contains(LogEntries(), e => e.StartsWith("ERROR Failed to delete study with StudyInstanceUID = '1.2.3'"));
+        }
+
+        [Fact]
         public void EditStudyChangesTheConquestTablesAndFiles()
         {
             AddStudy("P1", "Patient^Old", "19800131", "1.2.3", "20200101", "1.2.3.1");
@@ -131,6 +169,28 @@ namespace FastPACSAdmin.Tests
             Assert.Single(Files(Path.Combine(ConquestFolder, "P1")));
             Assert.Equal(new[] { "--movestudy:CONQUEST,DIOSTORAGE,P2:1.2.3" }, DGateLog());
             Assert.Equal("P2", Sql(Dio, "SELECT PATIENTID FROM DICOMSTUDY WHERE PATH='1.2.3'").Rows[0][0]);
+        }
+
+        [Fact]
+        public void EditStudyIsNotStoppedByAnotherPatientsMalformedBirthDate()
+        {
+            AddStudy("P1", "Patient^Old", "19800131", "1.2.3", "20200101", "1.2.3.1");
+            Sql(Conquest, "INSERT INTO DICOMPatients VALUES ('P7','Other^Pat','1970','M','','','','')");
+
+            Assert.Equal("success", Repository.EditStudy(Edit("P1")));
+            Assert.Equal("Patient^New", Sql(Conquest, "SELECT PATIENTNAM FROM DICOMPatients WHERE PATIENTID='P1'").Rows[0][0]);
+        }
+
+        [Fact]
+        public void GeneratePatientUpdateQueryRenamesThePatientOfTheOldId()
+        {
+            AddStudy("P1", "Patient^Old", "19800131", "1.2.3", "20200101", "1.2.3.1");
+            AddStudy("P2", "Other^Pat", "19700505", "1.2.5", "20200101", "1.2.5.1");
+
+            var update = QueryHelper.GeneratePatientUpdateQuery("P1", "P2", "O'Brien^Pat", false);
+            DBAccessHelper.ExecuteQueryWithParametersDBase(update.Key, update.Value);
+
+            Assert.Equal(new object[] { "O'Brien^Pat", "Other^Pat" }, Sql(Conquest, "SELECT PATIENTNAM FROM DICOMPatients ORDER BY PATIENTID").Rows.Cast<DataRow>().Select(r => r[0]));
         }
 
         [Fact]
@@ -174,6 +234,7 @@ namespace FastPACSAdmin.Tests
         public void DeleteStudyRestoresTheRowsWhenTheFilesCannotBeDeleted()
         {
             AddStudy("P1", "Patient^Old", "19800131", "1.2.3", "20200101", "1.2.3.1");
+            Sql(Conquest, "UPDATE DICOMStudies SET REFERPHYSI=NULL");
             Directory.Delete(Path.Combine(DioFolder, "1.2.3"), true);
 
             Assert.StartsWith("Error occured: ", Repository.DeleteStudy("1-2-3"));
@@ -181,6 +242,7 @@ namespace FastPACSAdmin.Tests
             foreach (var table in new[] { "DICOMStudies", "DICOMSeries", "DICOMImages" })
                 Assert.Equal(1, Sql(Conquest, "SELECT * FROM " + table).Rows.Count);
             Assert.Equal(new object[] { "1.2.3", "P1", "Patient^Old" }, Sql(Dio, "SELECT * FROM DICOMSTUDY").Rows[0].ItemArray);
+            Assert.Equal(DBNull.Value, Sql(Conquest, "SELECT REFERPHYSI FROM DICOMStudies").Rows[0][0]);
             Assert.Single(Files(ConquestFolder));
         }
     }

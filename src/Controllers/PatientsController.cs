@@ -59,6 +59,7 @@ namespace FastPACSAdmin.Controllers
 
     [Authorize]
     [HttpPost]
+    [ValidateAntiForgeryToken]
     public string EditStudy(StudyEditModel saveModel)
     {
       return Repository.EditStudyDGate(saveModel);
@@ -66,6 +67,7 @@ namespace FastPACSAdmin.Controllers
 
     [Authorize]
     [HttpPost]
+    [ValidateAntiForgeryToken]
     public string DeleteStudy(string id)
     {
       return Repository.DeleteStudyDGate(id);

@@ -64,7 +64,7 @@ namespace FastPACSAdmin.DAL
                 File.Delete(originalFilePath);
                 File.Move(newFilePath, originalFilePath);
 
-                if (shouldCleanUpOriginalFile && folderPath != dicomFileModel.OriginalDirectoryName)
+                if (shouldCleanUpOriginalFile && IsOtherFolder(folderPath, dicomFileModel))
                 {
                     File.Delete(Path.Combine(dicomFileModel.OriginalDirectoryName, dicomFileModel.OriginalFileName));
                 }
@@ -109,7 +109,7 @@ namespace FastPACSAdmin.DAL
                             dicomFile.Save(filePath);
                             
                             // clean up
-                            if (shouldCleanUpOriginalFile && folderPath != dicomFileModel.OriginalDirectoryName)
+                            if (shouldCleanUpOriginalFile && IsOtherFolder(folderPath, dicomFileModel))
                             {
                                 var originalFilePath = Path.Combine(dicomFileModel.OriginalDirectoryName, dicomFileModel.OriginalFileName);
                                 fileMgr.Delete(originalFilePath);
@@ -186,7 +186,7 @@ namespace FastPACSAdmin.DAL
                             File.Move(newFilePath, originalFilePath);
 
                             // clean up
-                            if (shouldCleanUpOriginalFile && folderPath != dicomFileModel.OriginalDirectoryName)
+                            if (shouldCleanUpOriginalFile && IsOtherFolder(folderPath, dicomFileModel))
                             {
                                 var oldFilePath = Path.Combine(dicomFileModel.OriginalDirectoryName, dicomFileModel.OriginalFileName);
                                 fileMgr.Delete(oldFilePath);
@@ -219,6 +219,21 @@ namespace FastPACSAdmin.DAL
             }
 
             return true;
+        }
+
+        /// <summary>
+        /// True when the model was read from a folder other than folderPath. The folders are compared
+        /// as full paths without a trailing separator, ignoring case as Windows does; a model that was
+        /// not read from a file has no original to clean up.
+        /// </summary>
+        private static bool IsOtherFolder(string folderPath, DicomFileModel dicomFileModel)
+        {
+            if (dicomFileModel.OriginalDirectoryName == null || dicomFileModel.OriginalFileName == null)
+                return false;
+            var separators = new[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar };
+            return !string.Equals(Path.GetFullPath(folderPath).TrimEnd(separators),
+                Path.GetFullPath(dicomFileModel.OriginalDirectoryName == "" ? "." : dicomFileModel.OriginalDirectoryName).TrimEnd(separators),
+                StringComparison.OrdinalIgnoreCase);
         }
 
         #endregion
@@ -344,6 +359,11 @@ namespace FastPACSAdmin.DAL
                                         {
                                             tasks.Enqueue(subFolder);
                                         }
+                                        else if (!lstRecursive.Contains(subFolder))
+                                        {
+                                            // a folder whose subfolder keeps files keeps them too
+                                            lstRecursive.Add(subFolder);
+                                        }
                                     }
                                 }
                             }
@@ -428,6 +448,11 @@ namespace FastPACSAdmin.DAL
                                             if (isRecursive2)
                                             {
                                                 tasks.Enqueue(subFolder);
+                                            }
+                                            else if (!lstRecursive.Contains(subFolder))
+                                            {
+                                                // a folder whose subfolder keeps files keeps them too
+                                                lstRecursive.Add(subFolder);
                                             }
                                         }
                                     }

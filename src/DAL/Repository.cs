@@ -46,9 +46,10 @@ namespace FastPACSAdmin.DAL
                 study.PatientSex = row["patientsex"].ToString().Trim();
                 study.LastModified = row["accesstime"].ToString().Trim();
                 // This overwrites the raw value set above with a yyyy-MM-dd date, for example
-                // "19800131" becomes "1980-01-31". ParseExact throws on any non-blank value that
-                // is not exactly eight digits, and nothing here catches it.
-                study.PatientDOB = string.IsNullOrWhiteSpace(row["patientbir"].ToString()) ? "" : DateTime.ParseExact(row["patientbir"].ToString(), "yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture).ToString("yyyy-MM-dd");
+                // "19800131" becomes "1980-01-31". A non-blank value that is not a yyyyMMdd date
+                // keeps its raw form.
+                DateTime dob;
+                study.PatientDOB = string.IsNullOrWhiteSpace(row["patientbir"].ToString()) ? "" : DateTime.TryParseExact(row["patientbir"].ToString(), "yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out dob) ? dob.ToString("yyyy-MM-dd") : study.PatientDOB;
                 results.Add(study);
             }
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.OleDb;
+using System.Globalization;
 using System.Linq;
 using System.Web;
 
@@ -47,7 +48,7 @@ namespace FastPACSAdmin.Helpers
 				columnValues.Clear();
 				foreach(string colName in columnNames)
 				{
-					columnValues.Add(string.Format("'{0}'", drw[colName].ToString().Trim().Replace("'", "''")));
+					columnValues.Add(SqlLiteral(drw[colName]));
 				}
 
 				string rollbackQuery = string.Format("INSERT INTO {0} ({1}) VALUES({2})",
@@ -59,6 +60,23 @@ namespace FastPACSAdmin.Helpers
 			return sqlToRollback;
 		}
 
+
+		/// <summary>
+		/// A column value as a literal of its own type in a restore statement: NULL, a number or
+		/// logical value unquoted, a date between # signs, and text trimmed and quoted.
+		/// </summary>
+		private static string SqlLiteral(object value)
+		{
+			if (value is DBNull)
+				return "NULL";
+			if (value is string)
+				return string.Format("'{0}'", value.ToString().Trim().Replace("'", "''"));
+			if (value is DateTime)
+				return "#" + ((DateTime)value).ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + "#";
+			if (value is bool)
+				return (bool)value ? "TRUE" : "FALSE";
+			return Convert.ToString(value, CultureInfo.InvariantCulture);
+		}
 
 		public static DataTable GetDataQueryAccessDB(string sql)
 		{
@@ -98,7 +116,7 @@ namespace FastPACSAdmin.Helpers
 				columnValues.Clear();
 				foreach (string colName in columnNames)
 				{
-					columnValues.Add(string.Format("'{0}'", drw[colName].ToString().Trim().Replace("'", "''")));
+					columnValues.Add(SqlLiteral(drw[colName]));
 				}
 
 				string rollbackQuery = string.Format("INSERT INTO {0} ({1}) VALUES({2})",

@@ -141,7 +141,12 @@ namespace FastPACSAdmin.Helpers
                 {
                     return false;
                 }
-                sendStudies(filesToSend);
+                // The study is already deleted from the archive, so the copies are kept when they
+                // cannot all be added again.
+                if (!sendStudies(filesToSend))
+                {
+                    return false;
+                }
                 foreach (string fileToDelete in filesToDelete)
                 {
                     File.Delete(fileToDelete);
@@ -209,23 +214,24 @@ namespace FastPACSAdmin.Helpers
             };
             p.Start();
 
+            // Standard error is read while standard output is, so that neither pipe fills up and
+            // blocks the tool.
+            var error = p.StandardError.ReadToEndAsync();
             while (!p.StandardOutput.EndOfStream)
             {
                 string line = p.StandardOutput.ReadLine();
                 result += line + Environment.NewLine;
             }
-            while (!p.StandardError.EndOfStream)
-            {
-                string line = p.StandardError.ReadLine();
-                result += line + Environment.NewLine;
-            }
+            result += error.Result;
             p.WaitForExit();
+            var exitCode = p.ExitCode;
+            p.Dispose();
 
             if (!string.IsNullOrWhiteSpace(result) && !arguments.Contains("--addlocalfile"))
             {
                 LogHelper.Error("dgate with arguments: "+arguments+" result:"+result);
             }
-            return true;
+            return exitCode == 0;
         }
 
         private static string QuoteArgument(string argument)

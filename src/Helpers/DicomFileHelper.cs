@@ -269,11 +269,10 @@ namespace FastPACSAdmin.Helpers
             foreach (var studyInstanceUID in listStudyInstanceUID)
             {
                 var folderPath = CombineWithinRoot(ConnectionStringHelper.GetDioStorageDicomRootFolder(), studyInstanceUID);
-                studyFolders.Add(folderPath);
-                // Returns as soon as one study folder is missing, so no files are deleted for any
-                // study in the list, including those before it.
+                // A study that is not stored has nothing to delete.
                 if (!Directory.Exists(folderPath))
-                    return true;
+                    continue;
+                studyFolders.Add(folderPath);
 
 
                 var seriesFolders = Directory.GetDirectories(folderPath);

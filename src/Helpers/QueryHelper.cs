@@ -7,12 +7,14 @@ namespace FastPACSAdmin.Helpers
 {
     public static class QueryHelper
     {
-        public static string GeneratePatientUpdateQuery(string oldID, string newID, string patientName, bool updatePatientID)
+        public static KeyValuePair<string, List<OleDbParameter>> GeneratePatientUpdateQuery(string oldID, string newID, string patientName, bool updatePatientID)
         {
             if (updatePatientID)
-                return String.Format("UPDATE DICOMPatients SET PATIENTID='{1}', PATIENTNAM='{2}' WHERE PATIENTID='{0}'", oldID, newID, patientName);
+                return new KeyValuePair<string, List<OleDbParameter>>("UPDATE DICOMPatients SET PATIENTID=?, PATIENTNAM=? WHERE PATIENTID=?",
+                    new List<OleDbParameter>() { new OleDbParameter("NEWID", newID), new OleDbParameter("PATIENTNAM", patientName), new OleDbParameter("OLDID", oldID) });
             else
-                return String.Format("UPDATE DICOMPatients SET PATIENTNAM='{1}' WHERE PATIENTID='{0}'", newID, patientName);
+                return new KeyValuePair<string, List<OleDbParameter>>("UPDATE DICOMPatients SET PATIENTNAM=? WHERE PATIENTID=?",
+                    new List<OleDbParameter>() { new OleDbParameter("PATIENTNAM", patientName), new OleDbParameter("OLDID", oldID) });
         }
 
         public static KeyValuePair<string, List<OleDbParameter>> GeneratePatientUpdateCommand(string oldID, string newID, string patientName, string patientDOB, bool updatePatientID)
@@ -42,13 +44,14 @@ namespace FastPACSAdmin.Helpers
             }
         }
 
-        public static string GeneratePatientInsertQuery(string oldPatientID, string newPatientID)
+        public static KeyValuePair<string, List<OleDbParameter>> GeneratePatientInsertQuery(string oldPatientID, string newPatientID)
         {
-            return String.Format(@"INSERT INTO DICOMPatients
+            return new KeyValuePair<string, List<OleDbParameter>>(@"INSERT INTO DICOMPatients
                                                     (PATIENTID,PATIENTNAM,PATIENTBIR,PATIENTSEX,ACCESSTIME,QTIMESTAMP,QFLAGS,QSPARE)
-                                                    SELECT '{1}',PATIENTNAM,PATIENTBIR,PATIENTSEX,ACCESSTIME,QTIMESTAMP,QFLAGS,QSPARE
+                                                    SELECT ?,PATIENTNAM,PATIENTBIR,PATIENTSEX,ACCESSTIME,QTIMESTAMP,QFLAGS,QSPARE
                                                     FROM DICOMPatients
-                                                    WHERE PATIENTID='{0}'", oldPatientID, newPatientID);
+                                                    WHERE PATIENTID=?",
+                new List<OleDbParameter>() { new OleDbParameter("NEWID", newPatientID), new OleDbParameter("OLDID", oldPatientID) });
         }
 
         public static KeyValuePair<string, List<OleDbParameter>> GeneratePatientInsertCommand(string oldPatientID, string newPatientID, string newPatientName, string newPatientDOB)
@@ -68,9 +71,10 @@ namespace FastPACSAdmin.Helpers
             return new KeyValuePair<string, List<OleDbParameter>>(commandText, parameters);
         }
 
-        public static string GeneratePatientDeleteQuery(string patientID)
+        public static KeyValuePair<string, List<OleDbParameter>> GeneratePatientDeleteQuery(string patientID)
         {
-            return String.Format("DELETE FROM DICOMPatients WHERE PATIENTID='{0}'", patientID);
+            return new KeyValuePair<string, List<OleDbParameter>>("DELETE FROM DICOMPatients WHERE PATIENTID=?",
+                new List<OleDbParameter>() { new OleDbParameter("PATIENTID", patientID) });
         }
 
         public static KeyValuePair<string, List<OleDbParameter>> GeneratePatientDeleteCommand(string patientID)
@@ -83,10 +87,11 @@ namespace FastPACSAdmin.Helpers
             return new KeyValuePair<string, List<OleDbParameter>>(commandText, parameters);
         }
 
-        public static string GenerateStudyUpdateQuery(Models.StudyUpdateModel saveModel, string StudyInstanceUID)
+        public static KeyValuePair<string, List<OleDbParameter>> GenerateStudyUpdateQuery(Models.StudyUpdateModel saveModel, string StudyInstanceUID)
         {
-            return String.Format("UPDATE DICOMStudies SET STUDYDESCR='{1}', REFERPHYSI='{2}', PATIENTID='{3}', PATIENTNAM='{4}' WHERE STUDYINSTA='{0}'",
-                StudyInstanceUID, saveModel.StudyDescription, saveModel.ReferPhysi, saveModel.NewPatientID, saveModel.PatientName);
+            return new KeyValuePair<string, List<OleDbParameter>>("UPDATE DICOMStudies SET STUDYDESCR=?, REFERPHYSI=?, PATIENTID=?, PATIENTNAM=? WHERE STUDYINSTA=?",
+                new List<OleDbParameter>() { new OleDbParameter("STUDYDESCR", saveModel.StudyDescription), new OleDbParameter("REFERPHYSI", saveModel.ReferPhysi),
+                    new OleDbParameter("PATIENTID", saveModel.NewPatientID), new OleDbParameter("PATIENTNAM", saveModel.PatientName), new OleDbParameter("STUDYINSTA", StudyInstanceUID) });
         }
 
         public static KeyValuePair<string, List<OleDbParameter>> GenerateStudyUpdateCommand(Models.StudyUpdateModel saveModel, string StudyInstanceUID)
@@ -120,9 +125,11 @@ namespace FastPACSAdmin.Helpers
             return new KeyValuePair<string, List<OleDbParameter>>(commandText, parameters);
         }
 
-        public static string GenerateSeriesUpdateQuery(Models.StudyUpdateModel saveModel, string StudyInstanceUID)
+        public static KeyValuePair<string, List<OleDbParameter>> GenerateSeriesUpdateQuery(Models.StudyUpdateModel saveModel, string StudyInstanceUID)
         {
-            return String.Format("UPDATE DICOMSeries SET STUDYDESCR='{1}', SERIESPAT='{2}', PATIENTNAM='{3}' WHERE STUDYINSTA='{0}'", StudyInstanceUID, saveModel.StudyDescription, saveModel.NewPatientID, saveModel.PatientName);
+            return new KeyValuePair<string, List<OleDbParameter>>("UPDATE DICOMSeries SET STUDYDESCR=?, SERIESPAT=?, PATIENTNAM=? WHERE STUDYINSTA=?",
+                new List<OleDbParameter>() { new OleDbParameter("STUDYDESCR", saveModel.StudyDescription), new OleDbParameter("SERIESPAT", saveModel.NewPatientID),
+                    new OleDbParameter("PATIENTNAM", saveModel.PatientName), new OleDbParameter("STUDYINSTA", StudyInstanceUID) });
         }
 
         public static KeyValuePair<string, List<OleDbParameter>> GenerateSeriesUpdateCommand(Models.StudyUpdateModel saveModel, string StudyInstanceUID)
@@ -155,10 +162,11 @@ namespace FastPACSAdmin.Helpers
             return new KeyValuePair<string, List<OleDbParameter>>(commandText, parameters);
         }
 
-        public static string GenerateImagesUpdateQuery(Models.StudyUpdateModel saveModel, string StudyInstanceUID)
+        public static KeyValuePair<string, List<OleDbParameter>> GenerateImagesUpdateQuery(Models.StudyUpdateModel saveModel, string StudyInstanceUID)
         {
-            return String.Format("UPDATE DICOMImages SET STUDYDESCR='{1}', IMAGEPAT='{2}', PATIENTNAM='{3}' WHERE STUDYINSTA='{0}'",
-                StudyInstanceUID, saveModel.StudyDescription, saveModel.NewPatientID, saveModel.PatientName);
+            return new KeyValuePair<string, List<OleDbParameter>>("UPDATE DICOMImages SET STUDYDESCR=?, IMAGEPAT=?, PATIENTNAM=? WHERE STUDYINSTA=?",
+                new List<OleDbParameter>() { new OleDbParameter("STUDYDESCR", saveModel.StudyDescription), new OleDbParameter("IMAGEPAT", saveModel.NewPatientID),
+                    new OleDbParameter("PATIENTNAM", saveModel.PatientName), new OleDbParameter("STUDYINSTA", StudyInstanceUID) });
         }
 
         public static KeyValuePair<string, List<OleDbParameter>> GenerateImagesUpdateCommand(Models.StudyUpdateModel saveModel, string StudyInstanceUID)
@@ -191,9 +199,10 @@ namespace FastPACSAdmin.Helpers
             return new KeyValuePair<string, List<OleDbParameter>>(commandText, parameters);
         }
 
-        public static string GenerateDIOStorageUpdateQuery(string patientID, string patientName, string studyInstanceUID)
+        public static KeyValuePair<string, List<OleDbParameter>> GenerateDIOStorageUpdateQuery(string patientID, string patientName, string studyInstanceUID)
         {
-            return String.Format("UPDATE DICOMSTUDY SET PATIENTID='{0}', PATIENTNAME='{1}' WHERE PATH='{2}';", patientID, patientName, studyInstanceUID);
+            return new KeyValuePair<string, List<OleDbParameter>>("UPDATE DICOMSTUDY SET PATIENTID=?, PATIENTNAME=? WHERE PATH=?;",
+                new List<OleDbParameter>() { new OleDbParameter("PATIENTID", patientID), new OleDbParameter("PATIENTNAME", patientName), new OleDbParameter("PATH", studyInstanceUID) });
         }
 
         public static KeyValuePair<string, List<OleDbParameter>> GenerateDIOStorageUpdateCommand(string patientID, string patientName, string studyInstanceUID)
