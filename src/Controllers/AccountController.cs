@@ -21,7 +21,8 @@ namespace FastPACSAdmin.Controllers
         if (account != null)
         {
           FormsAuthentication.SetAuthCookie(account.Username, false);
-          return Redirect(FormsAuthentication.GetRedirectUrl(account.Username, false));
+          // Mono's GetRedirectUrl leaves out the defaultUrl setting when no page was asked for.
+          return Redirect(Request.QueryString["ReturnUrl"] != null ? FormsAuthentication.GetRedirectUrl(account.Username, false) : FormsAuthentication.DefaultUrl);
         }
         ModelState.AddModelError("", "The user name or password is wrong.");
       }
