@@ -63,7 +63,7 @@ namespace FastPACSAdmin.Helpers
 
 		/// <summary>
 		/// A column value as a literal of its own type in a restore statement: NULL, a number or
-		/// logical value unquoted, a date between # signs, and text trimmed and quoted.
+		/// logical value unquoted, a date between # signs as Access reads it, and text trimmed and quoted.
 		/// </summary>
 		private static string SqlLiteral(object value)
 		{
