@@ -73,8 +73,7 @@ namespace FastPACSAdmin.Helpers
 
         public static KeyValuePair<string, List<OleDbParameter>> GeneratePatientDeleteQuery(string patientID)
         {
-            return new KeyValuePair<string, List<OleDbParameter>>("DELETE FROM DICOMPatients WHERE PATIENTID=?",
-                new List<OleDbParameter>() { new OleDbParameter("PATIENTID", patientID) });
+            return GeneratePatientDeleteCommand(patientID);
         }
 
         public static KeyValuePair<string, List<OleDbParameter>> GeneratePatientDeleteCommand(string patientID)
