@@ -13,7 +13,7 @@ namespace FastPACSAdmin.Helpers
             return String.Format("Provider=VFPOLEDB.1;Data Source={0};Collating Sequence=MACHINE", ConfigurationManager.AppSettings["ConquestDBPath"]);
         }
 
-        public static string GetDICOMAccessDBCoonectionString()
+        public static string GetDICOMAccessDBConnectionString()
         {
             return String.Format("Provider=Microsoft.Jet.OLEDB.4.0;Data Source={0}", ConfigurationManager.AppSettings["DioStorageDBPath"]);
         }

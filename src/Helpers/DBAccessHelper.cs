@@ -82,7 +82,7 @@ namespace FastPACSAdmin.Helpers
 		{
 			DataTable resTbl = new DataTable();
 
-			OleDbConnection conn = new OleDbConnection(ConnectionStringHelper.GetDICOMAccessDBCoonectionString());
+			OleDbConnection conn = new OleDbConnection(ConnectionStringHelper.GetDICOMAccessDBConnectionString());
 			conn.Open();
 			if (conn.State == ConnectionState.Open)
 			{
@@ -162,7 +162,7 @@ namespace FastPACSAdmin.Helpers
 
 		public static string ExecuteQueryWithParametersAccessDB(string sql, List<OleDbParameter> parameters)
 		{
-			OleDbConnection conn = new OleDbConnection(ConnectionStringHelper.GetDICOMAccessDBCoonectionString());
+			OleDbConnection conn = new OleDbConnection(ConnectionStringHelper.GetDICOMAccessDBConnectionString());
 			conn.Open();
 			if (conn.State == ConnectionState.Open)
 			{
@@ -183,7 +183,7 @@ namespace FastPACSAdmin.Helpers
 
 		public static string ExecuteQueryAccessDB(string sql)
 		{
-			OleDbConnection conn = new OleDbConnection(ConnectionStringHelper.GetDICOMAccessDBCoonectionString());
+			OleDbConnection conn = new OleDbConnection(ConnectionStringHelper.GetDICOMAccessDBConnectionString());
 			conn.Open();
 			if (conn.State == ConnectionState.Open)
 			{
