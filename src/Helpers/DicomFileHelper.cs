@@ -17,18 +17,17 @@ namespace FastPACSAdmin.Helpers
     /// </summary>
     public static class DicomFileHelper
     {
-        public static bool ModifyConquestDicomFile(string oldPatientId, string seriesInstaceUID, string newPatientId, string newPatientName, string newReferringPhysician, string newStudyDescription, string newDoB)
+        public static bool ModifyConquestDicomFile(string oldPatientId, string seriesInstanceUID, string newPatientId, string newPatientName, string newReferringPhysician, string newStudyDescription, string newDoB)
         {
-            var token = new[] { seriesInstaceUID };
-            return ModifyConquestDicomFile(oldPatientId, token, newPatientId, newPatientName, newReferringPhysician, newStudyDescription, newDoB);
+            return ModifyConquestDicomFile(oldPatientId, new[] { seriesInstanceUID }, newPatientId, newPatientName, newReferringPhysician, newStudyDescription, newDoB);
         }
 
-        public static bool ModifyConquestDicomFile(string oldPatientId, IEnumerable<string> listSeriesInstaceUID, string newPatientId, string newPatientName, string newReferringPhysician, string newStudyDescription, string newDoB)
+        public static bool ModifyConquestDicomFile(string oldPatientId, IEnumerable<string> listSeriesInstanceUID, string newPatientId, string newPatientName, string newReferringPhysician, string newStudyDescription, string newDoB)
         {
-            return ModifyConquestDicomFile(oldPatientId, listSeriesInstaceUID.ToArray(), newPatientId, newPatientName, newReferringPhysician, newStudyDescription, newDoB);
+            return ModifyConquestDicomFile(oldPatientId, listSeriesInstanceUID.ToArray(), newPatientId, newPatientName, newReferringPhysician, newStudyDescription, newDoB);
         }
 
-        public static bool ModifyConquestDicomFile(string oldPatientId, string[] listSeriesInstaceUID, string newPatientId, string newPatientName, string newReferringPhysician, string newStudyDescription, string newDoB)
+        public static bool ModifyConquestDicomFile(string oldPatientId, string[] listSeriesInstanceUID, string newPatientId, string newPatientName, string newReferringPhysician, string newStudyDescription, string newDoB)
         {
             IDictionary<DicomTag, string> dict = new Dictionary<DicomTag, string>();
             dict.Add(DicomTag.PatientID, newPatientId);
@@ -38,50 +37,49 @@ namespace FastPACSAdmin.Helpers
             if (newDoB != null)
                 dict.Add(DicomTag.PatientBirthDate, newDoB);
 
-            return ModifyConquestDicomFile(oldPatientId, listSeriesInstaceUID.ToArray(), dict);
+            return ModifyConquestDicomFile(oldPatientId, listSeriesInstanceUID.ToArray(), dict);
         }
 
-        public static bool ModifyConquestDicomFile(string oldPatientId, IEnumerable<string> listSeriesInstaceUID, IDictionary<DicomTag, string> newValues)
+        public static bool ModifyConquestDicomFile(string oldPatientId, IEnumerable<string> listSeriesInstanceUID, IDictionary<DicomTag, string> newValues)
         {
-            return ModifyConquestDicomFile(oldPatientId, listSeriesInstaceUID.ToArray(), newValues);
+            return ModifyConquestDicomFile(oldPatientId, listSeriesInstanceUID.ToArray(), newValues);
         }
 
-        public static bool ModifyConquestDicomFile(string oldPatientId, string seriesInstaceUID, IDictionary<DicomTag, string> newValues)
+        public static bool ModifyConquestDicomFile(string oldPatientId, string seriesInstanceUID, IDictionary<DicomTag, string> newValues)
         {
-            var token = new[] { seriesInstaceUID };
-            return ModifyConquestDicomFile(oldPatientId, token, newValues);
+            return ModifyConquestDicomFile(oldPatientId, new[] { seriesInstanceUID }, newValues);
         }
         
         /// <summary>
         /// Rewrites every file of the listed series in the patient's folder, setting each tag in
         /// newValues. An empty series list finds no files and returns true.
         /// </summary>
-        public static bool ModifyConquestDicomFile(string oldPatientId, string[] listSeriesInstaceUID, IDictionary<DicomTag, string> newValues)
+        public static bool ModifyConquestDicomFile(string oldPatientId, string[] listSeriesInstanceUID, IDictionary<DicomTag, string> newValues)
         {
             var folderPath = CombineWithinRoot(ConnectionStringHelper.GetConquestDicomRootFolder(), oldPatientId);
            
-            string[] serieInstanceUIDFiles = new string[listSeriesInstaceUID.Length];
+            string[] seriesFilePatterns = new string[listSeriesInstanceUID.Length];
             int i = 0;
-            foreach (var seriesInstanceUID in listSeriesInstaceUID)
+            foreach (var seriesInstanceUID in listSeriesInstanceUID)
             {
                 // Matches every instance of the series, for example "1.2.3_0001_000005.dcm" for
                 // series UID "1.2.3". The underscore keeps one UID from matching another that only
                 // starts with it.
-                serieInstanceUIDFiles[i++] = string.Format("{0}_*.dcm", seriesInstanceUID);
+                seriesFilePatterns[i++] = string.Format("{0}_*.dcm", seriesInstanceUID);
             }
             // A series with no matching file adds nothing, and a missing patient folder throws
             // DirectoryNotFoundException.
-            var filePath = serieInstanceUIDFiles.SelectMany(f => Directory.GetFiles(folderPath, f)).ToArray();
+            var filePaths = seriesFilePatterns.SelectMany(f => Directory.GetFiles(folderPath, f)).ToArray();
 
-            var dicomFileModels = new DicomFileModel[filePath.Length];
+            var dicomFileModels = new DicomFileModel[filePaths.Length];
             i = 0;
-            foreach (var path in filePath)
+            foreach (var path in filePaths)
             {
                 var dicomFileModel = DicomRepository.GetDicomFile(path);
 
-                foreach (var token in newValues.Keys)
+                foreach (var tag in newValues.Keys)
                 {
-                    dicomFileModel.SetValue(token, newValues[token]);
+                    dicomFileModel.SetValue(tag, newValues[tag]);
                 }
 
                 dicomFileModels[i++] = dicomFileModel;
@@ -92,32 +90,31 @@ namespace FastPACSAdmin.Helpers
             return SaveConquestDicomFiles(dicomFileModels);
         }
 
-        public static bool DeleteConquestDicomFile(string patientId, string seriesInstaceUID)
+        public static bool DeleteConquestDicomFile(string patientId, string seriesInstanceUID)
         {
-            var token = new[] { seriesInstaceUID };
-            return DeleteConquestDicomFile(patientId, token);
+            return DeleteConquestDicomFile(patientId, new[] { seriesInstanceUID });
         }
 
-        public static bool DeleteConquestDicomFile(string patientId, IEnumerable<string> listSeriesInstaceUID)
+        public static bool DeleteConquestDicomFile(string patientId, IEnumerable<string> listSeriesInstanceUID)
         {
-            return DeleteConquestDicomFile(patientId, listSeriesInstaceUID.ToArray());
+            return DeleteConquestDicomFile(patientId, listSeriesInstanceUID.ToArray());
         }
 
         /// <summary>
         /// Deletes the matched files only. The patient folder is left in place even when it ends up
         /// empty.
         /// </summary>
-        public static bool DeleteConquestDicomFile(string patientId, string[] listSeriesInstaceUID)
+        public static bool DeleteConquestDicomFile(string patientId, string[] listSeriesInstanceUID)
         {
             var folderPath = CombineWithinRoot(ConnectionStringHelper.GetConquestDicomRootFolder(), patientId);
 
-            string[] serieInstanceUIDFiles = new string[listSeriesInstaceUID.Length];
+            string[] seriesFilePatterns = new string[listSeriesInstanceUID.Length];
             int i = 0;
-            foreach (var seriesInstanceUID in listSeriesInstaceUID)
+            foreach (var seriesInstanceUID in listSeriesInstanceUID)
             {
-                serieInstanceUIDFiles[i++] = string.Format("{0}_*.dcm", seriesInstanceUID);
+                seriesFilePatterns[i++] = string.Format("{0}_*.dcm", seriesInstanceUID);
             }
-            return DicomRepository.DeleteDicomFiles(serieInstanceUIDFiles.SelectMany(f => Directory.GetFiles(folderPath, f)).ToArray(), true);
+            return DicomRepository.DeleteDicomFiles(seriesFilePatterns.SelectMany(f => Directory.GetFiles(folderPath, f)).ToArray(), true);
         }
 
         public static DicomFileModel ReadConquestDicomFile(string patientId, string seriesInstanceId, string seriesNumber, string instanceNumber)
@@ -236,9 +233,9 @@ namespace FastPACSAdmin.Helpers
                 foreach (var filePath in dicomfilePaths)
                 {
                     var dicomFileModel = DicomRepository.GetDicomFile(filePath);
-                    foreach (var token in newValues.Keys)
+                    foreach (var tag in newValues.Keys)
                     {
-                        dicomFileModel.SetValue(token, newValues[token]);
+                        dicomFileModel.SetValue(tag, newValues[tag]);
                     }
 
                     dicomFileModels.Add(dicomFileModel);
@@ -252,8 +249,7 @@ namespace FastPACSAdmin.Helpers
 
         public static bool DeleteDioStorageDicomFile(string studyInstanceUID)
         {
-            var token = new[] { studyInstanceUID };
-            return DeleteDioStorageDicomFile(token);
+            return DeleteDioStorageDicomFile(new[] { studyInstanceUID });
         }
 
         public static bool DeleteDioStorageDicomFile(IEnumerable<string> listStudyInstanceUID)
@@ -292,21 +288,20 @@ namespace FastPACSAdmin.Helpers
         }
 
 
-        public static bool ModifyDicomFile(string oldPatientId, string seriesInstaceUID, string studyInstanceUID, string newPatientId, string newPatientName, string newReferringPhysician, string newStudyDescription)
+        public static bool ModifyDicomFile(string oldPatientId, string seriesInstanceUID, string studyInstanceUID, string newPatientId, string newPatientName, string newReferringPhysician, string newStudyDescription)
         {
-            var token = new[] { seriesInstaceUID };
-            return ModifyDicomFile(oldPatientId, token, studyInstanceUID, newPatientId, newPatientName, newReferringPhysician, newStudyDescription);
+            return ModifyDicomFile(oldPatientId, new[] { seriesInstanceUID }, studyInstanceUID, newPatientId, newPatientName, newReferringPhysician, newStudyDescription);
         }
 
-        public static bool ModifyDicomFile(string oldPatientId, IEnumerable<string> listSeriesInstaceUID, string studyInstanceUID, string newPatientId, string newPatientName, string newReferringPhysician, string newStudyDescription)
+        public static bool ModifyDicomFile(string oldPatientId, IEnumerable<string> listSeriesInstanceUID, string studyInstanceUID, string newPatientId, string newPatientName, string newReferringPhysician, string newStudyDescription)
         {
-            return ModifyDicomFile(oldPatientId, listSeriesInstaceUID.ToArray(), studyInstanceUID, newPatientId, newPatientName, newReferringPhysician, newStudyDescription);
+            return ModifyDicomFile(oldPatientId, listSeriesInstanceUID.ToArray(), studyInstanceUID, newPatientId, newPatientName, newReferringPhysician, newStudyDescription);
         }
 
         /// <summary>
         /// The birth date is never changed here.
         /// </summary>
-        public static bool ModifyDicomFile(string oldPatientId, string[] listSeriesInstaceUID, string studyInstanceUID, string newPatientId, string newPatientName, string newReferringPhysician, string newStudyDescription)
+        public static bool ModifyDicomFile(string oldPatientId, string[] listSeriesInstanceUID, string studyInstanceUID, string newPatientId, string newPatientName, string newReferringPhysician, string newStudyDescription)
         {
             IDictionary<DicomTag, string> dict = new Dictionary<DicomTag, string>();
             dict.Add(DicomTag.PatientID, newPatientId);
@@ -314,35 +309,34 @@ namespace FastPACSAdmin.Helpers
             dict.Add(DicomTag.ReferringPhysicianName, newReferringPhysician);
             dict.Add(DicomTag.StudyDescription, newStudyDescription);
 
-            return ModifyDicomFile(oldPatientId, listSeriesInstaceUID.ToArray(), studyInstanceUID, dict);
+            return ModifyDicomFile(oldPatientId, listSeriesInstanceUID.ToArray(), studyInstanceUID, dict);
         }
 
-        public static bool ModifyDicomFile(string oldPatientId, IEnumerable<string> listSeriesInstaceUID, string studyInstanceUID, IDictionary<DicomTag, string> newValues)
+        public static bool ModifyDicomFile(string oldPatientId, IEnumerable<string> listSeriesInstanceUID, string studyInstanceUID, IDictionary<DicomTag, string> newValues)
         {
-            return ModifyDicomFile(oldPatientId, listSeriesInstaceUID.ToArray(), studyInstanceUID, newValues);
+            return ModifyDicomFile(oldPatientId, listSeriesInstanceUID.ToArray(), studyInstanceUID, newValues);
         }
 
-        public static bool ModifyDicomFile(string oldPatientId, string seriesInstaceUID, string studyInstanceUID, IDictionary<DicomTag, string> newValues)
+        public static bool ModifyDicomFile(string oldPatientId, string seriesInstanceUID, string studyInstanceUID, IDictionary<DicomTag, string> newValues)
         {
-            var token = new[] { seriesInstaceUID };
-            return ModifyDicomFile(oldPatientId, token, studyInstanceUID, newValues);
+            return ModifyDicomFile(oldPatientId, new[] { seriesInstanceUID }, studyInstanceUID, newValues);
         }
 
         /// <summary>
         /// Edits both layouts in one save. Patient-folder files get a target folder from their new
         /// PatientID. Study-folder files are saved back where they were read.
         /// </summary>
-        public static bool ModifyDicomFile(string oldPatientId, string[] listSeriesInstaceUID, string studyInstanceUID, IDictionary<DicomTag, string> newValues)
+        public static bool ModifyDicomFile(string oldPatientId, string[] listSeriesInstanceUID, string studyInstanceUID, IDictionary<DicomTag, string> newValues)
         {
             var folderPath1 = CombineWithinRoot(ConnectionStringHelper.GetConquestDicomRootFolder(), oldPatientId);
 
-            string[] serieInstanceUIDFiles = new string[listSeriesInstaceUID.Length];
+            string[] seriesFilePatterns = new string[listSeriesInstanceUID.Length];
             int i = 0;
-            foreach (var seriesInstanceUID in listSeriesInstaceUID)
+            foreach (var seriesInstanceUID in listSeriesInstanceUID)
             {
-                serieInstanceUIDFiles[i++] = string.Format("{0}_*.dcm", seriesInstanceUID);
+                seriesFilePatterns[i++] = string.Format("{0}_*.dcm", seriesInstanceUID);
             }
-            var filePath1 = serieInstanceUIDFiles.SelectMany(f => Directory.GetFiles(folderPath1, f)).ToArray();
+            var filePath1 = seriesFilePatterns.SelectMany(f => Directory.GetFiles(folderPath1, f)).ToArray();
 
             List<DicomFileModel> dicomFileModels = new List<DicomFileModel>();
             List<string> directoryPaths = new List<string>();
@@ -351,9 +345,9 @@ namespace FastPACSAdmin.Helpers
             {
                 var dicomFileModel = DicomRepository.GetDicomFile(path);
 
-                foreach (var token in newValues.Keys)
+                foreach (var tag in newValues.Keys)
                 {
-                    dicomFileModel.SetValue(token, newValues[token]);
+                    dicomFileModel.SetValue(tag, newValues[tag]);
                 }
                 var patientId = dicomFileModel.GetValue(DicomTag.PatientID);
                 // Computed after the tags are set, so the new PatientID picks the target folder.
@@ -373,9 +367,9 @@ namespace FastPACSAdmin.Helpers
                 foreach (var filePath in dicomfilePaths)
                 {
                     var dicomFileModel = DicomRepository.GetDicomFile(filePath);
-                    foreach (var token in newValues.Keys)
+                    foreach (var tag in newValues.Keys)
                     {
-                        dicomFileModel.SetValue(token, newValues[token]);
+                        dicomFileModel.SetValue(tag, newValues[tag]);
                     }
 
                     dicomFileModels.Add(dicomFileModel);
@@ -389,29 +383,29 @@ namespace FastPACSAdmin.Helpers
             return DicomRepository.SaveDicomFiles(dicomFileModels.ToArray(), directoryPaths.ToArray(), filePaths.ToArray(), true, true);
         }
 
-        public static bool DeleteDicomFile(string patientId, IEnumerable<string> listSeriesInstaceUID, string studyInstanceUID)
+        public static bool DeleteDicomFile(string patientId, IEnumerable<string> listSeriesInstanceUID, string studyInstanceUID)
         {
-            return DeleteDicomFile(patientId, listSeriesInstaceUID.ToArray(), studyInstanceUID);
+            return DeleteDicomFile(patientId, listSeriesInstanceUID.ToArray(), studyInstanceUID);
         }
 
         /// <summary>
         /// Removes the series from the patient folder and every series subfolder of the study, then
         /// tries to remove both folders if they are empty.
         /// </summary>
-        public static bool DeleteDicomFile(string patientId, string[] listSeriesInstaceUID, string studyInstanceUID)
+        public static bool DeleteDicomFile(string patientId, string[] listSeriesInstanceUID, string studyInstanceUID)
         {
             List<string> dicomfilePaths = new List<string>();
             var folderPath1 = CombineWithinRoot(ConnectionStringHelper.GetConquestDicomRootFolder(), patientId);
 
-            string[] serieInstanceUIDFiles = new string[listSeriesInstaceUID.Length];
+            string[] seriesFilePatterns = new string[listSeriesInstanceUID.Length];
             int i = 0;
-            foreach (var seriesInstanceUID in listSeriesInstaceUID)
+            foreach (var seriesInstanceUID in listSeriesInstanceUID)
             {
-                serieInstanceUIDFiles[i++] = string.Format("{0}_*.dcm", seriesInstanceUID);
+                seriesFilePatterns[i++] = string.Format("{0}_*.dcm", seriesInstanceUID);
             }
             // The wildcard pattern is the same as in the patient-folder modify, so any file
             // matched there is also removed here.
-            dicomfilePaths.AddRange(serieInstanceUIDFiles.SelectMany(f => Directory.GetFiles(folderPath1, f)));
+            dicomfilePaths.AddRange(seriesFilePatterns.SelectMany(f => Directory.GetFiles(folderPath1, f)));
 
 
             var folderPath2 = CombineWithinRoot(ConnectionStringHelper.GetDioStorageDicomRootFolder(), studyInstanceUID);
