@@ -36,21 +36,21 @@ namespace FastPACSAdmin.DAL
         {
             List<PatientModel> results = new List<PatientModel>();
 
-            DataTable studies = DBAccessHelper.GetDataQueryDBase("SELECT * FROM DICOMPatients");
-            foreach (DataRow row in studies.Rows)
+            DataTable patients = DBAccessHelper.GetDataQueryDBase("SELECT * FROM DICOMPatients");
+            foreach (DataRow row in patients.Rows)
             {
-                PatientModel study = new PatientModel();
-                study.PatientID = row["patientid"].ToString().Trim();
-                study.PatientName = row["patientnam"].ToString().Trim();
-                study.PatientDOB = row["patientbir"].ToString().Trim();
-                study.PatientSex = row["patientsex"].ToString().Trim();
-                study.LastModified = row["accesstime"].ToString().Trim();
+                PatientModel patient = new PatientModel();
+                patient.PatientID = row["patientid"].ToString().Trim();
+                patient.PatientName = row["patientnam"].ToString().Trim();
+                patient.PatientDOB = row["patientbir"].ToString().Trim();
+                patient.PatientSex = row["patientsex"].ToString().Trim();
+                patient.LastModified = row["accesstime"].ToString().Trim();
                 // This overwrites the raw value set above with a yyyy-MM-dd date, for example
                 // "19800131" becomes "1980-01-31". A non-blank value that is not a yyyyMMdd date
                 // keeps its raw form.
                 DateTime dob;
-                study.PatientDOB = string.IsNullOrWhiteSpace(row["patientbir"].ToString()) ? "" : DateTime.TryParseExact(row["patientbir"].ToString(), "yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out dob) ? dob.ToString("yyyy-MM-dd") : study.PatientDOB;
-                results.Add(study);
+                patient.PatientDOB = string.IsNullOrWhiteSpace(row["patientbir"].ToString()) ? "" : DateTime.TryParseExact(row["patientbir"].ToString(), "yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out dob) ? dob.ToString("yyyy-MM-dd") : patient.PatientDOB;
+                results.Add(patient);
             }
 
             return results;
@@ -78,7 +78,7 @@ namespace FastPACSAdmin.DAL
                 {
                     // A date equal to DateTime.MinValue is treated as "no filter", the same as
                     // null.
-                    if (((DateTime)searchParameters.PatientDOB) > DateTime.MinValue)
+                    if (searchParameters.PatientDOB > DateTime.MinValue)
                     {
                         // Dates are stored as yyyyMMdd text, so the search date is formatted the
                         // same way before matching.
@@ -87,7 +87,7 @@ namespace FastPACSAdmin.DAL
                 }
                 if (searchParameters.StudyDate != null)
                 {
-                    if (((DateTime)searchParameters.StudyDate) > DateTime.MinValue)
+                    if (searchParameters.StudyDate > DateTime.MinValue)
                     {
                         whereCondition += string.Format(" AND LOWER(STUDYDATE) LIKE '%{0}%'", ((DateTime)searchParameters.StudyDate).ToString("yyyyMMdd"));
                     }
@@ -297,15 +297,15 @@ namespace FastPACSAdmin.DAL
                     // Undo runs newest first, Access DB before the archive database, so later
                     // changes are reverted before the ones they depended on.
                     AccessDBQueriesForRollback.Reverse();
-                    foreach (KeyValuePair<string, List<System.Data.OleDb.OleDbParameter>> var in AccessDBQueriesForRollback)
+                    foreach (KeyValuePair<string, List<System.Data.OleDb.OleDbParameter>> statement in AccessDBQueriesForRollback)
                     {
-                        DBAccessHelper.ExecuteQueryWithParametersAccessDB(var.Key, var.Value);
+                        DBAccessHelper.ExecuteQueryWithParametersAccessDB(statement.Key, statement.Value);
                     }
 
                     PACSQueriesForRollback.Reverse();
-                    foreach (KeyValuePair<string, List<System.Data.OleDb.OleDbParameter>> var in PACSQueriesForRollback)
+                    foreach (KeyValuePair<string, List<System.Data.OleDb.OleDbParameter>> statement in PACSQueriesForRollback)
                     {
-                        DBAccessHelper.ExecuteQueryWithParametersDBase(var.Key, var.Value);
+                        DBAccessHelper.ExecuteQueryWithParametersDBase(statement.Key, statement.Value);
                     }
                     DicomLogHelper.LogModifyOperationError(currentStudy.StudyInstanceUID, currentStudy.PatientID, currentStudy.PatientName, currentStudy.ReferPhysi, currentStudy.StudyDescription, saveModel.PatientID, saveModel.PatientName, saveModel.ReferPhysi, saveModel.StudyDescription);
 
@@ -350,15 +350,15 @@ namespace FastPACSAdmin.DAL
                 // Same reverse-order replay as in the file-failure path, covering only the
                 // statements that had completed before the exception.
                 AccessDBQueriesForRollback.Reverse();
-                foreach (KeyValuePair<string, List<System.Data.OleDb.OleDbParameter>> var in AccessDBQueriesForRollback)
+                foreach (KeyValuePair<string, List<System.Data.OleDb.OleDbParameter>> statement in AccessDBQueriesForRollback)
                 {
-                    DBAccessHelper.ExecuteQueryWithParametersAccessDB(var.Key, var.Value);
+                    DBAccessHelper.ExecuteQueryWithParametersAccessDB(statement.Key, statement.Value);
                 }
 
                 PACSQueriesForRollback.Reverse();
-                foreach (KeyValuePair<string, List<System.Data.OleDb.OleDbParameter>> var in PACSQueriesForRollback)
+                foreach (KeyValuePair<string, List<System.Data.OleDb.OleDbParameter>> statement in PACSQueriesForRollback)
                 {
-                    DBAccessHelper.ExecuteQueryWithParametersDBase(var.Key, var.Value);
+                    DBAccessHelper.ExecuteQueryWithParametersDBase(statement.Key, statement.Value);
                 }
                 DicomLogHelper.LogModifyOperationError(currentStudy.StudyInstanceUID, currentStudy.PatientID, currentStudy.PatientName, currentStudy.ReferPhysi, currentStudy.StudyDescription, saveModel.PatientID, saveModel.PatientName, saveModel.ReferPhysi, saveModel.StudyDescription);
 
