@@ -21,7 +21,7 @@ namespace FastPACSAdmin.Helpers
         {
             if (updatePatientID)
             {
-                var commandText = String.Format("UPDATE DICOMPatients SET PATIENTID=?, PATIENTNAM=?,PATIENTBIR=? WHERE PATIENTID=?", oldID, newID, patientName, patientDOB);
+                var commandText = "UPDATE DICOMPatients SET PATIENTID=?, PATIENTNAM=?,PATIENTBIR=? WHERE PATIENTID=?";
                 var parameters = new List<OleDbParameter>()
                 {
                     new OleDbParameter("NEWID", newID),
@@ -33,7 +33,7 @@ namespace FastPACSAdmin.Helpers
             }
             else
             {
-                var commandText = String.Format("UPDATE DICOMPatients SET PATIENTNAM=?, PATIENTBIR=? WHERE PATIENTID=?", oldID, newID, patientName);
+                var commandText = "UPDATE DICOMPatients SET PATIENTNAM=?, PATIENTBIR=? WHERE PATIENTID=?";
                 var parameters = new List<OleDbParameter>()
                 {
                     new OleDbParameter("PATIENTNAM", patientName),
@@ -56,11 +56,11 @@ namespace FastPACSAdmin.Helpers
 
         public static KeyValuePair<string, List<OleDbParameter>> GeneratePatientInsertCommand(string oldPatientID, string newPatientID, string newPatientName, string newPatientDOB)
         {
-            var commandText = String.Format(@"INSERT INTO DICOMPatients
+            var commandText = @"INSERT INTO DICOMPatients
                                                     (PATIENTID,PATIENTNAM,PATIENTBIR,PATIENTSEX,ACCESSTIME,QTIMESTAMP,QFLAGS,QSPARE)
                                                     SELECT ?,?,?,PATIENTSEX,ACCESSTIME,QTIMESTAMP,QFLAGS,QSPARE
                                                     FROM DICOMPatients
-                                                    WHERE PATIENTID=?", oldPatientID, newPatientID);
+                                                    WHERE PATIENTID=?";
             var parameters = new List<OleDbParameter>()
             {
                 new OleDbParameter("NEWID", newPatientID),
@@ -78,7 +78,7 @@ namespace FastPACSAdmin.Helpers
 
         public static KeyValuePair<string, List<OleDbParameter>> GeneratePatientDeleteCommand(string patientID)
         {
-            var commandText = String.Format("DELETE FROM DICOMPatients WHERE PATIENTID=?", patientID);
+            var commandText = "DELETE FROM DICOMPatients WHERE PATIENTID=?";
             var parameters = new List<OleDbParameter>()
             {
                 new OleDbParameter("PATIENTID", patientID)
@@ -95,7 +95,7 @@ namespace FastPACSAdmin.Helpers
 
         public static KeyValuePair<string, List<OleDbParameter>> GenerateStudyUpdateCommand(Models.StudyUpdateModel saveModel, string StudyInstanceUID)
         {
-            var commandText = String.Format("UPDATE DICOMStudies SET STUDYDESCR=?, REFERPHYSI=?, PATIENTID=?, PATIENTNAM=?, PATIENTBIR=? WHERE STUDYINSTA=?");
+            var commandText = "UPDATE DICOMStudies SET STUDYDESCR=?, REFERPHYSI=?, PATIENTID=?, PATIENTNAM=?, PATIENTBIR=? WHERE STUDYINSTA=?";
 
             var parameters = new List<OleDbParameter>()
             {
@@ -112,7 +112,7 @@ namespace FastPACSAdmin.Helpers
 
         public static KeyValuePair<string, List<OleDbParameter>> GenerateStudyUpdateNameCommand(string PatientName, string PatientDOB, string StudyInstanceUID)
         {
-            var commandText = String.Format("UPDATE DICOMStudies SET PATIENTNAM=?, PATIENTBIR=? WHERE STUDYINSTA=?");
+            var commandText = "UPDATE DICOMStudies SET PATIENTNAM=?, PATIENTBIR=? WHERE STUDYINSTA=?";
 
             var parameters = new List<OleDbParameter>()
             {
@@ -133,7 +133,7 @@ namespace FastPACSAdmin.Helpers
 
         public static KeyValuePair<string, List<OleDbParameter>> GenerateSeriesUpdateCommand(Models.StudyUpdateModel saveModel, string StudyInstanceUID)
         {
-            var commandText = String.Format("UPDATE DICOMSeries SET STUDYDESCR=?, SERIESPAT=?, PATIENTNAM=?, PATIENTBIR=? WHERE STUDYINSTA=?");
+            var commandText = "UPDATE DICOMSeries SET STUDYDESCR=?, SERIESPAT=?, PATIENTNAM=?, PATIENTBIR=? WHERE STUDYINSTA=?";
 
             var parameters = new List<OleDbParameter>()
             {
@@ -149,7 +149,7 @@ namespace FastPACSAdmin.Helpers
 
         public static KeyValuePair<string, List<OleDbParameter>> GenerateSeriesUpdateNameCommand(string PatientName, string PatientDOB, string StudyInstanceUID)
         {
-            var commandText = String.Format("UPDATE DICOMSeries SET PATIENTNAM=?, PATIENTBIR=? WHERE STUDYINSTA=?");
+            var commandText = "UPDATE DICOMSeries SET PATIENTNAM=?, PATIENTBIR=? WHERE STUDYINSTA=?";
 
             var parameters = new List<OleDbParameter>()
             {
@@ -170,7 +170,7 @@ namespace FastPACSAdmin.Helpers
 
         public static KeyValuePair<string, List<OleDbParameter>> GenerateImagesUpdateCommand(Models.StudyUpdateModel saveModel, string StudyInstanceUID)
         {
-            var commandText = String.Format("UPDATE DICOMImages SET STUDYDESCR=?, IMAGEPAT=?, PATIENTNAM=?, PATIENTBIR=? WHERE STUDYINSTA=?");
+            var commandText = "UPDATE DICOMImages SET STUDYDESCR=?, IMAGEPAT=?, PATIENTNAM=?, PATIENTBIR=? WHERE STUDYINSTA=?";
 
             var parameters = new List<OleDbParameter>()
             {
@@ -186,7 +186,7 @@ namespace FastPACSAdmin.Helpers
 
         public static KeyValuePair<string, List<OleDbParameter>> GenerateImagesUpdateNameCommand(string PatientName, string PatientDOB, string StudyInstanceUID)
         {
-            var commandText = String.Format("UPDATE DICOMImages SET PATIENTNAM=?, PATIENTBIR=? WHERE STUDYINSTA=?");
+            var commandText = "UPDATE DICOMImages SET PATIENTNAM=?, PATIENTBIR=? WHERE STUDYINSTA=?";
 
             var parameters = new List<OleDbParameter>()
             {
@@ -207,8 +207,8 @@ namespace FastPACSAdmin.Helpers
         public static KeyValuePair<string, List<OleDbParameter>> GenerateDIOStorageUpdateCommand(string patientID, string patientName, string studyInstanceUID)
         {
             var commandText = patientName != null ?
-                String.Format("UPDATE DICOMSTUDY SET PATIENTID=?, PATIENTNAME=? WHERE PATH=?;") :
-                String.Format("UPDATE DICOMSTUDY SET PATIENTID=? WHERE PATH=?;");
+                "UPDATE DICOMSTUDY SET PATIENTID=?, PATIENTNAME=? WHERE PATH=?;" :
+                "UPDATE DICOMSTUDY SET PATIENTID=? WHERE PATH=?;";
 
             var parameters = new List<OleDbParameter>()
             {
@@ -225,7 +225,7 @@ namespace FastPACSAdmin.Helpers
 
         public static KeyValuePair<string, List<OleDbParameter>> GenerateDIOStorageUpdateNameCommand(string patientName, string studyInstanceUID)
         {
-            var commandText = String.Format("UPDATE DICOMSTUDY SET PATIENTNAME=? WHERE PATH=?;");
+            var commandText = "UPDATE DICOMSTUDY SET PATIENTNAME=? WHERE PATH=?;";
             var parameters = new List<OleDbParameter>()
             {
                 new OleDbParameter("PATIENTNAME", patientName),
