@@ -143,7 +143,7 @@ namespace FastPACSAdmin.Helpers
                 }
                 // The study is already deleted from the archive, so the copies are kept when they
                 // cannot all be added again.
-                if (!sendStudies(filesToSend))
+                if (!SendFiles(filesToSend))
                 {
                     return false;
                 }
@@ -155,7 +155,7 @@ namespace FastPACSAdmin.Helpers
             return true;
         }
   
-        public static bool sendStudies(List<string> filesToSend)
+        public static bool SendFiles(List<string> filesToSend)
         {
             foreach(string fileToSend in filesToSend)
             {
@@ -191,8 +191,7 @@ namespace FastPACSAdmin.Helpers
                     throw new ArgumentException("Value for tag " + tag + " must not contain a double quote.");
                 }
                 val = "\"" + val + "\"";
-                string tmp = "set " + tag + " to " + val + ";";
-                result += tmp;
+                result += "set " + tag + " to " + val + ";";
             }
             return result;
         }
