@@ -319,7 +319,7 @@ namespace FastPACSAdmin.DAL
                     {
                         if (isRecursive)
                         {
-                            var lstRecursive = new List<string>();
+                            var foldersWithFiles = new List<string>();
                             var tasks = new Queue<string>(Directory.GetDirectories(folderPath));
                             tasks.Enqueue(folderPath);
 
@@ -335,34 +335,34 @@ namespace FastPACSAdmin.DAL
                                     {
                                         fileMgr.DeleteDirectory(subFolder);
                                     }
-                                    if (filesInFolder.Length > 0 && !lstRecursive.Contains(subFolder))
+                                    if (filesInFolder.Length > 0 && !foldersWithFiles.Contains(subFolder))
                                     {
-                                        lstRecursive.Add(subFolder);
+                                        foldersWithFiles.Add(subFolder);
                                     }
 
                                     // recursion
                                     if (subDirInFolder.Length > 0)
                                     {
-                                        bool isRecursive2 = true;
-                                        foreach (var subFolder2 in subDirInFolder)
+                                        bool shouldCheckAgain = true;
+                                        foreach (var childFolder in subDirInFolder)
                                         {
-                                            tasks.Enqueue(subFolder2);
+                                            tasks.Enqueue(childFolder);
 
                                             // check if the current folder does not contain file(s) in the subfolder
                                             // in other words, must be the first time of being tested
-                                            if (isRecursive2 && lstRecursive.Contains(subFolder2))
+                                            if (shouldCheckAgain && foldersWithFiles.Contains(childFolder))
                                             {
-                                                isRecursive2 = false;
+                                                shouldCheckAgain = false;
                                             }
                                         }
-                                        if (isRecursive2)
+                                        if (shouldCheckAgain)
                                         {
                                             tasks.Enqueue(subFolder);
                                         }
-                                        else if (!lstRecursive.Contains(subFolder))
+                                        else if (!foldersWithFiles.Contains(subFolder))
                                         {
                                             // a folder whose subfolder keeps files keeps them too
-                                            lstRecursive.Add(subFolder);
+                                            foldersWithFiles.Add(subFolder);
                                         }
                                     }
                                 }
@@ -408,7 +408,7 @@ namespace FastPACSAdmin.DAL
                         {
                             foreach (var folderPath in folderPaths)
                             {
-                                var lstRecursive = new List<string>();
+                                var foldersWithFiles = new List<string>();
                                 var tasks = new Queue<string>(Directory.GetDirectories(folderPath));
                                 tasks.Enqueue(folderPath);
 
@@ -425,34 +425,34 @@ namespace FastPACSAdmin.DAL
                                         {
                                             fileMgr.DeleteDirectory(subFolder);
                                         }
-                                        if (filesInFolder.Length > 0 && !lstRecursive.Contains(subFolder))
+                                        if (filesInFolder.Length > 0 && !foldersWithFiles.Contains(subFolder))
                                         {
-                                            lstRecursive.Add(subFolder);
+                                            foldersWithFiles.Add(subFolder);
                                         }
 
                                         // recursion
                                         if (subDirInFolder.Length > 0)
                                         {
-                                            bool isRecursive2 = true;
-                                            foreach (var subFolder2 in subDirInFolder)
+                                            bool shouldCheckAgain = true;
+                                            foreach (var childFolder in subDirInFolder)
                                             {
-                                                tasks.Enqueue(subFolder2);
+                                                tasks.Enqueue(childFolder);
 
                                                 // check if the current folder does not contain file(s) in the subfolder
                                                 // in other words, must be the first time of being tested
-                                                if (isRecursive2 && lstRecursive.Contains(subFolder2))
+                                                if (shouldCheckAgain && foldersWithFiles.Contains(childFolder))
                                                 {
-                                                    isRecursive2 = false;
+                                                    shouldCheckAgain = false;
                                                 }
                                             }
-                                            if (isRecursive2)
+                                            if (shouldCheckAgain)
                                             {
                                                 tasks.Enqueue(subFolder);
                                             }
-                                            else if (!lstRecursive.Contains(subFolder))
+                                            else if (!foldersWithFiles.Contains(subFolder))
                                             {
                                                 // a folder whose subfolder keeps files keeps them too
-                                                lstRecursive.Add(subFolder);
+                                                foldersWithFiles.Add(subFolder);
                                             }
                                         }
                                     }
