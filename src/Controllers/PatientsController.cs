@@ -26,13 +26,13 @@ namespace FastPACSAdmin.Controllers
         Session["searchParameters"] = searchParameters;
       }
       ViewBag.Message = "";
-      var patients = Repository.GetAllStudies(searchParameters);
-      if (patients.Count > 1000)
+      var studies = Repository.GetAllStudies(searchParameters);
+      if (studies.Count > 1000)
       {
-        patients.RemoveRange(1000, patients.Count-1000);
+        studies.RemoveRange(1000, studies.Count-1000);
         ViewBag.Message = "Result set is too large and has been limited to 1000 records. Please click 'Find another study' and make search parameters more precisely.";
       }
-      return View(patients);
+      return View(studies);
     }
 
     [Authorize]
